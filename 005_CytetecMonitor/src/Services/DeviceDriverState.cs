@@ -1,0 +1,12 @@
+namespace Cytetec.Monitor.Services;
+
+/// <summary>
+/// Hardware driver status shown to the user.
+/// </summary>
+public enum DeviceDriverState
+{
+    Ready,
+    Missing,
+    Unknown,
+    Error
+}
