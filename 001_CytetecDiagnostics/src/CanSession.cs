@@ -59,7 +59,7 @@ public sealed class CanSession : IAsyncDisposable
             // This check runs inside the try, so a rejected configuration still disposes the
             // half-built session.
             if (configuration.Bitrate == 0) throw new ArgumentOutOfRangeException(nameof(configuration));
-            if (configuration.Protocol != CanProtocol.Classical2B) throw new NotSupportedException("CAN FD is not implemented in this release.");
+            if (configuration.Protocol != CanProtocol.ClassicalCan) throw new NotSupportedException("CAN FD is not implemented in this release.");
             await channel.OpenAsync(configuration, cancellationToken).ConfigureAwait(false);
             // The hook runs after the channel opens but before the pump starts, so subscriptions
             // made here see every received frame.
@@ -110,7 +110,7 @@ public sealed class CanSession : IAsyncDisposable
             {
                 Data = frame.Data.ToArray(),
                 Sequence = Interlocked.Increment(ref _sequence),
-                Direction = CanDirection.Outbound,
+                Direction = CanDirection.Tx,
                 TimestampTicks = Stopwatch.GetTimestamp(),
                 HardwareTimestampMicroseconds = null
             };
@@ -153,7 +153,7 @@ public sealed class CanSession : IAsyncDisposable
                     Publish(frame with
                     {
                         Data = frame.Data.ToArray(),
-                        Direction = CanDirection.Inbound,
+                        Direction = CanDirection.Rx,
                         Sequence = Interlocked.Increment(ref _sequence)
                     });
                 }

@@ -36,7 +36,7 @@ public sealed class IsoTpTransport
             deadline.CancelAfter(timing.TotalTimeout);
             // Subscribe before sending so no reply or flow-control frame can arrive between the
             // send and the read.
-            using var sub = session.Subscribe(1024, frame => frame.Direction == CanDirection.Receive && frame.Id == address.ResponseId && frame.IsExtendedId == address.ExtendedCanId && !frame.IsRemoteFrame && frame.Protocol == CanProtocol.Can20);
+            using var sub = session.Subscribe(1024, frame => frame.Direction == CanDirection.Rx && frame.Id == address.ResponseId && frame.IsExtendedId == address.ExtendedCanId && !frame.IsRemoteFrame && frame.Protocol == CanProtocol.ClassicalCan);
             try {
                 await SendAsync(sub, address, request, timing, deadline.Token).ConfigureAwait(false);
                 var wait = timing.ResponseTimeout;

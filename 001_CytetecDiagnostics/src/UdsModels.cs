@@ -38,8 +38,9 @@ public sealed record DtcRecord(uint Code, DtcStatus Status)
 public sealed record DtcReport(DtcStatus StatusAvailabilityMask, IReadOnlyList<DtcRecord> Records, byte[] RawResponse);
 public sealed record DtcCount(DtcStatus StatusAvailabilityMask, byte FormatIdentifier, ushort Count);
 
-public sealed class UdsNegativeResponseException : IOException
+public sealed class UdsNegativeResponseException(byte service, byte responseCode)
+    : IOException($"UDS negative response to service 0x{service:X2}: NRC 0x{responseCode:X2}.")
 {
-    public byte Service { get; }
-    public byte ResponseCode { get; }
+    public byte Service { get; } = service;
+    public byte ResponseCode { get; } = responseCode;
 }

@@ -51,16 +51,16 @@ public sealed record CanFrame(
     public ulong? HardwareTimestampMicroseconds { get; init; }
 
     /// <summary>
-    /// Builds a Classical CAN transmit frame whose DLC equals the payload length. The sequence is
-    /// left at 0 for the channel to assign. A payload longer than 255 bytes throws
+    /// Builds a Classical CAN transmit frame whose DLC equals the payload length. The sequence
+    /// defaults to 0 for the channel to assign. A payload longer than 255 bytes throws
     /// OverflowException from the checked cast. A payload of 9 to 255 bytes passes the cast but
     /// fails validation.
     /// </summary>
-    public static CanFrame Create(uint id, ReadOnlyMemory<byte> data, bool extended = false)
+    public static CanFrame Create(uint id, ReadOnlyMemory<byte> data, bool extended = false, long sequence = 0)
     {
         // The payload is copied with ToArray, so later changes to the caller's buffer do not alter
         // the frame.
-        var frame = new CanFrame(0, Stopwatch.GetTimestamp(), CanProtocol.ClassicalCan, id, extended, false,
+        var frame = new CanFrame(sequence, Stopwatch.GetTimestamp(), CanProtocol.ClassicalCan, id, extended, false,
                                  false, false, checked((byte)data.Length), data.ToArray(), CanDirection.Tx);
         // Fail at the boundary instead of creating a frame a driver will later reject.
         frame.ValidateClassical();

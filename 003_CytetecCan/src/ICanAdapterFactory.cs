@@ -19,5 +19,5 @@ public interface ICanAdapterFactory
     /// channelIndex is passed separately from device.ChannelIndex; the shown code does not tie the
     /// two together.
     /// </summary>
-    ICanChannel CreateChannel(CanDeviceDescriptor device, int channelIndex);
+    ICanChannel CreateChannel(CanDeviceDescriptor device, int channelIndex = 0);
 }

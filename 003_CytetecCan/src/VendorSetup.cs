@@ -7,6 +7,9 @@ public enum VendorApiState
     /// Only Ready means the vendor API can be used; every other state describes a reason it cannot.
     /// </summary>
     Ready,
+    Unauthorized,
+    Missing,
+    Unknown,
     NotDetected,
     WrongArchitecture,
     LoadFailed,
