@@ -15,7 +15,7 @@ internal static class VectorDiscovery
     ];
 
     private static readonly object SyncLock = new();
-    private static VendorApiSetup _setup = new(VendorApiState.MissingApi, "API not found in supported installation locations.");
+    private static VendorApiSetup _setup = new(VendorApiState.Missing, "API not found in supported installation locations.");
     private static bool _initialized;
     private static bool _isAvailable;
     private static nint _loadedHandle;
@@ -31,7 +31,7 @@ internal static class VectorDiscovery
             // A failed lookup is retried on every call so a driver installed after start-up can
             // still be found; once a library is loaded, the cached result stays and the resolver
             // is never registered twice.
-            if (!_isAvailable) { _initialized = false; _setup = new(VendorApiState.MissingApi, "API not found in supported installation locations."); }
+            if (!_isAvailable) { _initialized = false; _setup = new(VendorApiState.Missing, "API not found in supported installation locations."); }
             EnsureInitialized();
             return _setup;
         }
@@ -62,7 +62,7 @@ internal static class VectorDiscovery
 
     internal static Resolution ResolveCandidates(IEnumerable<string> paths, Func<string, bool> exists, Func<string, CandidateProbe> probe)
     {
-        static int Priority(VendorApiState state) => state switch { VendorApiState.InvalidApi => 3, VendorApiState.ConfigurationRequired => 2, VendorApiState.IncompatibleBitness => 1, _ => 0 };
+        static int Priority(VendorApiState state) => state switch { VendorApiState.LoadFailed => 3, VendorApiState.Unauthorized => 2, VendorApiState.WrongArchitecture => 1, _ => 0 };
         var probeDetails = new List<string>(); CandidateProbe? best = null;
         foreach (var candidate in paths.Distinct(StringComparer.OrdinalIgnoreCase))
         {
@@ -70,28 +70,28 @@ internal static class VectorDiscovery
             var result = probe(candidate); probeDetails.Add($"{candidate}; {result.State}; {result.Details}");
             // The first candidate that loads and exports everything wins at once; later paths are
             // never probed, so the order of GetCandidatePaths sets the preference.
-            if (result.State == VendorApiState.Available && result.Handle != nint.Zero) { return new(new(VendorApiState.Available, $"Selected: {candidate}; {result.Details}\nCandidates:\n{string.Join("\n", probeDetails)}"), result.Handle, result.Validation); }
+            if (result.State == VendorApiState.Ready && result.Handle != nint.Zero) { return new(new(VendorApiState.Ready, $"Selected: {candidate}; {result.Details}\nCandidates:\n{string.Join("\n", probeDetails)}"), result.Handle, result.Validation); }
             // Failures are ranked so the most useful diagnosis is reported: a loaded but broken
             // library outranks a configuration problem, which outranks a 32-bit file, which
             // outranks not found. On a tie the earlier candidate is kept.
             if (best is null || Priority(result.State) > Priority(best.State)) { best = result; }
         }
-        return new(new(best?.State ?? VendorApiState.MissingApi, (best?.Details ?? "API not found in supported installation locations.") + "\nCandidates:\n" + string.Join("\n", probeDetails)), nint.Zero, null);
+        return new(new(best?.State ?? VendorApiState.Missing, (best?.Details ?? "API not found in supported installation locations.") + "\nCandidates:\n" + string.Join("\n", probeDetails)), nint.Zero, null);
     }
 
     private static CandidateProbe ProbeCandidate(string candidate)
     {
-        var identity = VendorSecurityPolicy.ValidateLibrary(candidate, PeArchitecture.Amd64, "Vector");
+        var identity = VendorSecurityPolicy.ValidateLibrary(candidate, PeArchitecture.X64, "Vector");
         // An x86 image is reported as a bitness mismatch rather than a setup problem, since this
         // process needs the Amd64 build.
-        if (!identity.IsSuccess) { return new(identity.Architecture == PeArchitecture.X86 ? VendorApiState.IncompatibleBitness : VendorApiState.ConfigurationRequired, $"{candidate}; architecture={identity.Architecture}; {identity.FailureReason}"); }
+        if (!identity.IsSuccess) { return new(identity.Architecture == PeArchitecture.X86 ? VendorApiState.WrongArchitecture : VendorApiState.Unauthorized, $"{candidate}; architecture={identity.Architecture}; {identity.FailureReason}"); }
         var details = $"{identity.ResolvedPath}; version={identity.FileVersion}; architecture={identity.Architecture}";
-        if (!VendorSecurityPolicy.SafeLoadVerifiedLibrary(identity.ResolvedPath, out var handle, out var loadedPath, out var error)) { return new(VendorApiState.InvalidApi, $"{details}; {error}"); }
+        if (!VendorSecurityPolicy.SafeLoadVerifiedLibrary(identity.ResolvedPath, out var handle, out var loadedPath, out var error)) { return new(VendorApiState.LoadFailed, $"{details}; {error}"); }
         var missing = RequiredExports.Where(name => !NativeLibrary.TryGetExport(handle, name, out _)).ToArray();
         // The handle is freed here because a rejected candidate is never returned to a caller that
         // could free it later.
-        if (missing.Length > 0) { NativeLibrary.Free(handle); return new(VendorApiState.InvalidApi, $"{details}; missing exports: {string.Join(", ", missing)}"); }
-        return new(VendorApiState.Available, $"{details}; loaded={loadedPath}; required exports verified", handle, identity);
+        if (missing.Length > 0) { NativeLibrary.Free(handle); return new(VendorApiState.LoadFailed, $"{details}; missing exports: {string.Join(", ", missing)}"); }
+        return new(VendorApiState.Ready, $"{details}; loaded={loadedPath}; required exports verified", handle, identity);
     }
 
     private static IEnumerable<string> GetCandidatePaths()
@@ -113,8 +113,8 @@ internal static class VectorDiscovery
 
         var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
         if (!string.IsNullOrEmpty(system)) { yield return Path.Combine(system, "vxlapi64.dll"); }
-        // Always yielded, even when the folder lookup is empty; it exists only to produce an
-        // IncompatibleBitness diagnosis, because validation requires Amd64.
+        // Always yielded, even when the folder lookup is empty; it exists only to produce a
+        // WrongArchitecture diagnosis, because validation requires Amd64.
         yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), "vxlapi.dll");
     }
 

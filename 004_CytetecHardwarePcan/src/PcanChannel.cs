@@ -31,7 +31,7 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
     public CanDeviceDescriptor Device { get; } = device;
     public int ChannelIndex { get; } = channelIndex;
     public bool IsOpen { get; private set; }
-    public CanCapabilities Capabilities { get; } = new(ClassicalCan: true, CanFd: false, ListenOnly: true, MaximumChannels: 1);
+    public CanCapabilities Capabilities { get; } = new(ClassicalCan: true, CanFd: false, ExtendedIdentifiers: true, ChannelCount: 1);
 
     public Task OpenAsync(CanChannelConfiguration configuration, CancellationToken cancellationToken)
     {
@@ -40,7 +40,7 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
         // SendAsync reads.
         _listenOnly = configuration.ListenOnly;
 
-        if (configuration.Protocol != CanProtocol.Classical)
+        if (configuration.Protocol != CanProtocol.ClassicalCan)
             throw new NotSupportedException("The first PCAN adapter milestone supports Classical CAN. CAN FD will use CAN_InitializeFD in a later adapter revision.");
 
         if (IsOpen)
@@ -84,7 +84,7 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
 
         // After ValidateClassical this still caps the payload at the 8-byte Data array that the
         // native message marshals.
-        if (frame.Protocol != CanProtocol.Classical || frame.Data.Length > 8)
+        if (frame.Protocol != CanProtocol.ClassicalCan || frame.Data.Length > 8)
             throw new NotSupportedException("This PCAN channel currently accepts Classical CAN frames up to 8 bytes.");
 
         var message = new PcanNative.Message
@@ -213,9 +213,9 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
                 // Length is still kept as the frame's length.
                 var length = Math.Min(message.Length, (byte)8);
                 var payload = message.Data.Take(length).ToArray();
-                var frame = new CanFrame(Interlocked.Increment(ref _sequence), System.Diagnostics.Stopwatch.GetTimestamp(), CanProtocol.Classical,
+                var frame = new CanFrame(Interlocked.Increment(ref _sequence), System.Diagnostics.Stopwatch.GetTimestamp(), CanProtocol.ClassicalCan,
                     message.Id, (message.Type & PcanNative.Extended) != 0, (message.Type & PcanNative.Rtr) != 0,
-                    false, false, message.Length, payload, CanDirection.Receive)
+                    false, false, message.Length, payload, CanDirection.Rx)
                 {
                     HardwareTimestampMicroseconds = (((ulong)timestamp.MillisOverflow << 32) | timestamp.Millis) * 1000UL + timestamp.Micros
                 };

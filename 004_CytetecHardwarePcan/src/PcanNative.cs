@@ -95,7 +95,7 @@ internal static class PcanDiscovery
     private static bool _isAvailable;
     private static nint _loadedHandle;
     private static Cytetec.Can.VendorSecurity.VendorValidationResult _validationResult;
-    private static VendorApiSetup _setup = new(VendorApiState.NotInstalled, "API not found in supported installation locations.");
+    private static VendorApiSetup _setup = new(VendorApiState.Missing, "API not found in supported installation locations.");
 
     internal static Cytetec.Can.VendorSecurity.VendorValidationResult ValidationResult
     {
@@ -118,7 +118,7 @@ internal static class PcanDiscovery
             {
                 _initialized = false; // Force re-check
                 _setup = new VendorApiSetup(
-                    VendorApiState.NotInstalled,
+                    VendorApiState.Missing,
                     "API not found in supported installation locations.");
             }
 
@@ -153,18 +153,18 @@ internal static class PcanDiscovery
             // reported as needing a 32-bit process.
             var secureResult = Cytetec.Can.VendorSecurity.VendorSecurityPolicy.ValidateLibrary(candidate, Cytetec.Can.VendorSecurity.PeArchitecture.X64,"PEAK");
             if (!secureResult.IsSuccess) {
-                _setup=new VendorApiSetup(secureResult.Architecture==Cytetec.Can.VendorSecurity.PeArchitecture.X86 ? VendorApiState.X86ProcessRequired : VendorApiState.ApiLoadFailed, candidate + "; " + secureResult.FailureReason);
+                _setup=new VendorApiSetup(secureResult.Architecture==Cytetec.Can.VendorSecurity.PeArchitecture.X86 ? VendorApiState.WrongArchitecture : VendorApiState.LoadFailed, candidate + "; " + secureResult.FailureReason);
                 continue;
             }
             if (Cytetec.Can.VendorSecurity.VendorSecurityPolicy.SafeLoadVerifiedLibrary(secureResult.ResolvedPath,out handle,out _,out string loadFailure)) {
                 // All four exports are required; a library missing any of them is freed and the
                 // search moves on.
-                if (new[]{"CAN_Initialize","CAN_Uninitialize","CAN_Read","CAN_GetValue"}.Any(name => !NativeLibrary.TryGetExport(handle,name,out _))) { NativeLibrary.Free(handle); _setup=new VendorApiSetup(VendorApiState.ApiLoadFailed,candidate+"; required API export missing."); continue; }
+                if (new[]{"CAN_Initialize","CAN_Uninitialize","CAN_Read","CAN_GetValue"}.Any(name => !NativeLibrary.TryGetExport(handle,name,out _))) { NativeLibrary.Free(handle); _setup=new VendorApiSetup(VendorApiState.LoadFailed,candidate+"; required API export missing."); continue; }
                 // The first library that passes wins, and the resolver makes every PCANBasic.dll
                 // DllImport bind to this verified handle.
-                _setup = new VendorApiSetup(VendorApiState.Available,$"{secureResult.ResolvedPath}; version={secureResult.FileVersion}; architecture={secureResult.Architecture}"); _loadedHandle = handle; _validationResult=secureResult; _isAvailable=true; NativeLibrary.SetDllImportResolver(typeof(PcanNative).Assembly,ResolveNativeLibrary); return;
+                _setup = new VendorApiSetup(VendorApiState.Ready,$"{secureResult.ResolvedPath}; version={secureResult.FileVersion}; architecture={secureResult.Architecture}"); _loadedHandle = handle; _validationResult=secureResult; _isAvailable=true; NativeLibrary.SetDllImportResolver(typeof(PcanNative).Assembly,ResolveNativeLibrary); return;
             }
-            _setup = new VendorApiSetup(VendorApiState.ApiLoadFailed, candidate + "; " + loadFailure);
+            _setup = new VendorApiSetup(VendorApiState.LoadFailed, candidate + "; " + loadFailure);
         }
     }
     private static nint ResolveNativeLibrary(string libraryName, System.Reflection.Assembly assembly, DllImportSearchPath? searchPath)

@@ -26,7 +26,18 @@ public sealed record ConfirmedComputerTrial(string ContractId,string TrialRef,st
 public sealed record ComputerTrialObservation(ComputerTrialClientState State,string Code,
  ConfirmedComputerTrial Expectation=null)
 {public bool ExecutionAllowed=>false;public bool CurrentEligibilityConfirmed=>false;}
-public sealed record ComputerTrialImportResult(string Code,bool Imported);
+public sealed record ComputerTrialImportResult(string Code,bool Imported)
+{public static ComputerTrialImportResult Forbidden(string code)=>new(code,false);
+ /// <summary>
+ /// A committed claim whose licence could not be confirmed here; not retried.
+ /// </summary>
+ public static ComputerTrialImportResult ImportIndeterminate()=>new("TRIAL_IMPORT_UNKNOWN",false);
+ /// <summary>
+ /// Imported only when the claim was committed with a licence; otherwise TRIAL_CLAIM_UNCONFIRMED,
+ /// which the caller may retry.
+ /// </summary>
+ public static ComputerTrialImportResult FromClaim(bool committed,string? license,ConfirmedComputerTrial? committedPaid=null)=>
+  committed&&license!=null?new("TRIAL_CLAIM_IMPORTED",true):new("TRIAL_CLAIM_UNCONFIRMED",false);}
 public sealed record ComputerTrialRecoveryObservation(ComputerTrialClientState State,string Code,
  ComputerTrialRequest Original=null,ConfirmedComputerTrial Expectation=null)
 {public bool ExecutionAllowed=>false;public bool CurrentEligibilityConfirmed=>false;}

@@ -113,3 +113,9 @@ public sealed class KeygenMachineLicense
         return value;
     }
 }
+/// <summary>
+/// Keygen's Ed25519 verification key (hex) and the account, product, policy and environment a
+/// machine file must belong to.
+/// </summary>
+public sealed record KeygenTrust(string PublicKeyHex, string AccountId, string ProductId, string PolicyId, string EnvironmentId, bool IsTest);
+public sealed record KeygenLicenseDetails(string LicenseId, string MachineId, string ProductId, DateTimeOffset EffectiveExpiryUtc, DateTimeOffset MachineFileExpiryUtc, bool IsTest, DateTimeOffset IssuedUtc);

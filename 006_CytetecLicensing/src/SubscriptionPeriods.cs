@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 namespace Cytetec.Licensing;
 public enum SubscriptionUnit { Month, Year }
+public sealed record SubscriptionPeriod(DateTimeOffset Start,DateTimeOffset End);
 public static class SubscriptionPeriods
 {
     /// <summary>

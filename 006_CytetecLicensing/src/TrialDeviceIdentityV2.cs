@@ -79,8 +79,18 @@ public static class TrialDeviceIdentityWire
     {
         ArgumentNullException.ThrowIfNull(identity); return System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new{schemaVersion=2,product=TrialDeviceIdentityV2.Product,bindingScheme=TrialDeviceIdentityV2.Scheme,uuidDigest=identity.UuidDigest,auxiliaryKind=identity.AuxiliaryKind.ToString(),auxiliaryDigest=identity.AuxiliaryDigest,bindingDigest=identity.BindingDigest});
     }
+    /// <summary>
+    /// The evidence sent for this computer: schema version, SHA-256 of its encoding and its binding
+    /// digest; null when the identity's digests are not canonical.
+    /// </summary>
+    public static TrialDeviceEvidence? Current(TrialDeviceIdentityV2 identity)
+    {
+        try{identity=TrialDeviceIdentityV2.FromTransportDigests(identity.UuidDigest,identity.AuxiliaryKind,identity.AuxiliaryDigest,identity.BindingDigest);}catch(ArgumentException){return null;}
+        return new(SchemaVersion,Convert.ToHexString(SHA256.HashData(Encode(identity))),identity.BindingDigest);
+    }
     static System.IO.InvalidDataException Rejected()=>new("Unsupported device identity envelope.");
 }
+public sealed record TrialDeviceEvidence(int EvidenceVersion,string EvidenceDigest,string BindingDigest);
 public static class TrialLicenseBinding
 {
     /// <summary>

@@ -191,6 +191,7 @@ public sealed class DbcSignalDecoder : IAsyncDisposable
             }
         }
         catch (OperationCanceledException) { }
+        catch (Exception) when (reader.Completion.IsFaulted) { }
     }
 
     private async Task TimeoutCheckLoopAsync(CancellationToken token)

@@ -7,6 +7,9 @@ internal static class CandleLightProtocol
 {
     internal const ushort OpenMokoVendorId = 0x1D50;
     internal const ushort GsUsbProductId = 0x606F;
+    // bmRequestType of a vendor request to an interface: host to device, and device to host.
+    internal const byte BmRequestOutVendorInterface = 0x41;
+    internal const byte BmRequestInVendorInterface = 0xC1;
     internal const byte RequestHostFormat = 0;
     internal const byte RequestBitTiming = 1;
     internal const byte RequestMode = 2;

@@ -106,10 +106,10 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
     public CanDeviceDescriptor Device { get; }
     public int ChannelIndex => _address.ChannelIndex;
     public CanCapabilities Capabilities => new(
-        SupportsListenOnly: true,
-        SupportsFd: false,
-        SupportsHardwareTimestamps: true,
-        MaximumBitratesBps: 1);
+        ClassicalCan: true,
+        CanFd: false,
+        ExtendedIdentifiers: true,
+        ChannelCount: 1);
     public bool IsOpen { get; private set; }
 
     public Task OpenAsync(CanChannelConfiguration configuration, CancellationToken cancellationToken)
@@ -303,7 +303,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
                         false,
                         (byte)length,
                         raw.GetPayload(length),
-                        CanDirection.Receive)
+                        CanDirection.Rx)
                     {
                         HardwareTimestampMicroseconds = data.TimestampMicroseconds
                     };
