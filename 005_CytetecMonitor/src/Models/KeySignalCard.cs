@@ -43,14 +43,14 @@ public sealed class KeySignalCard : ObservableObject
     public void Update(SignalValue value)
     {
         if (_signal is null) return;
-        // NoData is checked before the key, so a value for any signal, or null, clears this card
+        // Initial is checked before the key, so a value for any signal, or null, clears this card
         // back to "WAITING".
-        if (value is null || value.Quality == SignalQuality.NoData) { Reset(hasDbc: true); return; }
+        if (value is null || value.Quality == SignalQuality.Initial) { Reset(hasDbc: true); return; }
         // Values for other signals are ignored, which lets one stream be fed to every card.
         if (value.Key != _signal.Key) return;
         // Invalid data is shown without passing it to the signal row, so the row keeps its last
         // good state.
-        if (value.Quality == SignalQuality.Invalid) { Value = "—"; Status = "INVALID DATA"; Tone = "#F87171"; return; }
+        if (value.Quality == SignalQuality.InvalidLength) { Value = "—"; Status = "INVALID DATA"; Tone = "#F87171"; return; }
         _signal.Update(value, DateTime.UtcNow);
         // A value description, when present, replaces the number; otherwise 1234567.8 shows as
         // "1.23457E+06" with up to six significant digits.

@@ -108,8 +108,8 @@ public sealed class SignalRowViewModel : ObservableObject
         Quality = value.Quality;
         ValueDescription = value.ValueDescription;
         // A row counts as timed out either when the value says so or when nothing has arrived yet;
-        // NoData never shows as live.
-        IsTimeout = value.IsTimeout || value.Quality == SignalQuality.NoData;
+        // Initial never shows as live.
+        IsTimeout = value.IsTimeout || value.Quality == SignalQuality.Initial;
 
         string unitSuffix = string.IsNullOrWhiteSpace(Unit) ? "" : " " + Unit;
         // Values below 1000 in magnitude keep two decimals, larger ones are grouped with none:
@@ -123,7 +123,7 @@ public sealed class SignalRowViewModel : ObservableObject
         // other unlisted quality reaches the green formatting below.
         switch (value.Quality)
         {
-            case SignalQuality.NoData:
+            case SignalQuality.Initial:
                 PhysicalDisplay = Placeholder;
                 RawDisplay = Placeholder;
                 QualityTone = WaitingTone;
@@ -146,7 +146,7 @@ public sealed class SignalRowViewModel : ObservableObject
 
             // A short DLC means the bytes were not there to decode, so no number or raw value is
             // shown.
-            case SignalQuality.LengthError:
+            case SignalQuality.InvalidLength:
                 PhysicalDisplay = "ERR_LEN";
                 RawDisplay = Placeholder;
                 QualityTone = "#FB7185";

@@ -37,7 +37,7 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
 
     public AscReplayOptions Options { get; private set; }
     public CanDeviceDescriptor Device { get; }
-    public CanCapabilities Capabilities { get; } = new(SupportsReceive: true, SupportsTransmit: false, ClassicalFrames: true, ChannelCount: 1);
+    public CanCapabilities Capabilities { get; } = new(ClassicalCan: true, CanFd: false, ExtendedIdentifiers: true, ChannelCount: 1);
     public int ChannelIndex => 0;
     public bool IsOpen { get; private set; }
     public bool IsPaused => _isPaused;
@@ -87,7 +87,7 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
         var frame = new CanFrame(
             Sequence: sequence,
             TimestampTicks: timestampTicks,
-            Protocol: CanProtocol.Classical,
+            Protocol: CanProtocol.ClassicalCan,
             Id: source.Id,
             IsExtendedId: source.IsExtendedId,
             IsRemoteFrame: source.IsRemoteFrame,
@@ -112,7 +112,7 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
             throw new InvalidOperationException("Create a new AscReplayCanChannel instance to replay again.");
         }
 
-        if (configuration.Protocol is not CanProtocol.Classical)
+        if (configuration.Protocol is not CanProtocol.ClassicalCan)
         {
             throw new NotSupportedException("ASC Replay supports Classical CAN only.");
         }

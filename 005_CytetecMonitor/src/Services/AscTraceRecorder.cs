@@ -219,7 +219,7 @@ public sealed class AscTraceRecorder : IAsyncDisposable
             var writer = new StreamWriter(fileStream, Encoding.ASCII);
             string[] headerLines =
             {
-                $"date {fileWallClock:ddd MMM d hh:mm:ss tt yyyy}",
+                string.Create(CultureInfo.InvariantCulture, $"date {fileWallClock:ddd MMM d hh:mm:ss tt yyyy}"),
                 "base hex  timestamps absolute",
                 "no internal events logged"
             };
@@ -279,7 +279,7 @@ public sealed class AscTraceRecorder : IAsyncDisposable
             : $"{frame.Id:X3}";
         var direction = frame.Direction == CanDirection.Tx ? "Tx" : "Rx";
         var line = new StringBuilder(seconds.ToString("F6", CultureInfo.InvariantCulture));
-        line.Append(CultureInfo.InvariantCulture, $" 1 {identifier} {direction} d {frame.Data.Length}");
+        line.Append(CultureInfo.InvariantCulture, $" 1 {identifier} {direction} {(frame.IsRemoteFrame ? 'r' : 'd')} {frame.Dlc}");
         foreach (var octet in frame.Data.Span)
             line.Append(CultureInfo.InvariantCulture, $" {octet:X2}");
         return line.ToString();

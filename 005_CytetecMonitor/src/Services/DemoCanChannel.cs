@@ -31,7 +31,7 @@ public sealed class DemoCanChannel : ICanChannel, IAsyncDisposable
 		// A channel opens only once: after a close the writer is already completed and cannot be
 		// reused.
 		if (IsOpen || _stop is not null) throw new InvalidOperationException("Create a new demo channel to reconnect.");
-		if (configuration.Protocol != CanProtocol.Can2A) throw new NotSupportedException();
+		if (configuration.Protocol != CanProtocol.ClassicalCan) throw new NotSupportedException();
 		IsOpen = true;
 		_stop = new CancellationTokenSource();
 		// The producer gets CancellationToken.None so it always starts, and only _stop ends it.

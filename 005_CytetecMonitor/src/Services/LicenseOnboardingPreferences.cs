@@ -18,9 +18,9 @@ public sealed class LicenseOnboardingPreferences
 	/// <summary>Shows the welcome only when no license is present and it has not been dismissed before.</summary>
 	public bool ShouldShow(LicenseStatus status)
 	{
-		// Any license state other than NotPresent suppresses the welcome, whether or not it was
+		// Any license state other than Missing suppresses the welcome, whether or not it was
 		// dismissed before.
-		if (status != LicenseStatus.NotPresent) return false;
+		if (status != LicenseStatus.Missing) return false;
 		// If the marker file cannot be checked, the welcome is hidden rather than shown again on
 		// every start.
 		try { return !File.Exists(_path); }

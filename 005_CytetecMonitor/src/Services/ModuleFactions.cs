@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Cytetec.Can.Abstractions;
 using Cytetec.Licensing;
 
 #pragma warning disable CS1591
