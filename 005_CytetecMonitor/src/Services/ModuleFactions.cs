@@ -164,7 +164,7 @@ namespace Cytetec.Monitor.Services
                 ? new TrialReferenceRead(TrialReferenceState.Blocked, null)
                 : references.SavePairedOriginal(origin, snapshot.ScopeRef, snapshot.PairedOriginal);
             ReferenceState = read.State;
-            RecoveryMessage = read.State is TrialReferenceState.Created or TrialReferenceState.Verified
+            RecoveryMessage = read.State is TrialReferenceState.Saved or TrialReferenceState.Found
                 ? "Original trial references retained. Query the original result only."
                 : "Original trial references could not be retained or conflict with an existing record. No replacement request was created.";
             return read.State;
@@ -278,7 +278,7 @@ namespace Cytetec.Monitor.Services
                     // the store was writing.
                     if (closed || linked.IsCancellationRequested || !Matches(before))
                         return Failed("TRIAL_RECOVERY_CONTEXT_CHANGED");
-                    if (read.State is not (TrialReferenceState.Created or TrialReferenceState.Verified))
+                    if (read.State is not (TrialReferenceState.Saved or TrialReferenceState.Found))
                         return Failed("TRIAL_REFERENCE_CONFLICT_OR_UNCONFIRMED");
                     RecoveryMessage = "Original trial references recovered. The original period has not changed.";
                     return new MonitorTrialRecoveryResult("ORIGINAL_TRIAL_RETAINED", true,

@@ -399,7 +399,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             };
             var response = await Exchange(path, bearer, body, 4096, deadline.Token);
             if (deadline.IsCancellationRequested || response.Status != 200) return false;
-            if (!licenses.TryValidateSigned(p.Signed.LicenseKey, out var r) || r.Status != LicenseStatus.Paid)
+            if (!licenses.TryValidateSigned(p.Signed.LicenseKey, out var r) || r.Status != LicenseStatus.Valid)
                 return false;
             try { return ComputerTrialWire.PaidAuthority(response.Bytes!, p.Binding, p.Signed.RequestId) == submit; }
             catch (Exception ex) when (ex is FormatException or JsonException or ArgumentException or InvalidOperationException) { return false; }

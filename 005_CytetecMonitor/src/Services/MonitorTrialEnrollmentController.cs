@@ -108,8 +108,8 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 		var enrollment = references.ReadEnrollment(origin, context.ScopeRef);
 		// A stored reference that conflicts, cannot be read, or disagrees with the pending
 		// enrollment's request blocks the flow instead of guessing which request is the original.
-		if (read.State is TrialReferenceState.Conflict or TrialReferenceState.Unavailable
-			|| enrollment.State is TrialReferenceState.Conflict or TrialReferenceState.Unavailable
+		if (read.State is TrialReferenceState.Conflict or TrialReferenceState.Blocked
+			|| enrollment.State is TrialReferenceState.Conflict or TrialReferenceState.Blocked
 			|| (read.Original is { } kept && enrollment.Original is { } pending && kept.RequestRef != pending.RequestRef))
 		{
 			Review(); return;
@@ -296,7 +296,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 			var read = references.Read(origin, context.ScopeRef);
 			var resumed = read.State == TrialReferenceState.Found;
 			ComputerTrialObservation observed;
-			if (read.State is TrialReferenceState.Conflict or TrialReferenceState.Unavailable) { Review(); return; }
+			if (read.State is TrialReferenceState.Conflict or TrialReferenceState.Blocked) { Review(); return; }
 			if (resumed)
 			{
 				original = read.Original;
@@ -318,7 +318,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 				// The pairing is saved before the trial is confirmed, so a crash after this point
 				// resumes the same request.
 				if (references.SavePairedOriginal(origin, context.ScopeRef, original, IsCurrent).State
-					is TrialReferenceState.Conflict or TrialReferenceState.Unavailable)
+					is TrialReferenceState.Conflict or TrialReferenceState.Blocked)
 				{
 					Review(); return;
 				}
@@ -488,7 +488,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 				original = new(sessionRequest!, opened.Reference!);
 				if (references.SavePairedOriginal(origin, session.ScopeRef,
 					original, IsCurrent).State is TrialReferenceState.Conflict
-					or TrialReferenceState.Unavailable)
+					or TrialReferenceState.Blocked)
 				{
 					Review(); return;
 				}

@@ -130,7 +130,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
     private readonly MonitorBuffer _buffer = new(2048);
     private readonly CancellationTokenSource _lifetime = new();
     private Task _licenseRefresh = Task.CompletedTask;
-    private LicenseValidationResult _licenseState = new(LicenseStatus.NotLicensed, "Checking license...");
+    private LicenseValidationResult _licenseState = new(LicenseStatus.Missing, "Checking license...");
     private CanSession? _session;
     private FrameSubscription? _subscription;
     private FrameSubscription? _dbcSubscription;
@@ -367,7 +367,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
 
     public string LicenseStatusText => $"License: {_licenseState.Status}";
     public LicenseStatus CurrentLicenseStatus => _licenseState.Status;
-    public bool NeedsLicenseOnboarding => _licenseState.Status == LicenseStatus.NotLicensed;
+    public bool NeedsLicenseOnboarding => _licenseState.Status == LicenseStatus.Missing;
 
     public string LicenseSummary => FormatLicenseSummary(_licenseState);
     public string LicenseExpiry => _licenseState.EffectiveExpiryUtc is var expiry && expiry is not null ? $"Expires: {expiry.Value:yyyy-MM-dd HH:mm} UTC" : "Open account support to activate";
@@ -382,8 +382,8 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         return state.Status switch
         {
             LicenseStatus.Trial => $"Trial · {Math.Max(0, state.DaysRemaining)} days left",
-            LicenseStatus.Active => $"Active · {Math.Max(0, state.DaysRemaining)} days left",
-            LicenseStatus.GracePeriod => "Grace period · Renewal required",
+            LicenseStatus.Valid => $"Active · {Math.Max(0, state.DaysRemaining)} days left",
+            LicenseStatus.Grace => "Grace period · Renewal required",
             LicenseStatus.Expired => "License expired",
             LicenseStatus.Invalid => "License invalid",
             _ => "License required"
@@ -395,7 +395,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         return state.Status switch
         {
             LicenseStatus.Expired or LicenseStatus.Invalid => "#F87171",
-            LicenseStatus.GracePeriod => "#FBBF24",
+            LicenseStatus.Grace => "#FBBF24",
             _ when state.IsActive && state.DaysRemaining <= 7 => "#FBBF24",
             _ when state.IsActive => "#34D399",
             _ => "#94A3B8"
@@ -825,7 +825,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         if (_loadedDbc is null) return;
         _dbcSubscription?.Dispose();
         _dbcSubscription = session.Subscribe(capacity: 16_384);
-        _signalDecoder = new DbcSignalDecoder(_loadedDbc, freshness: TimeSpan.FromSeconds(2.0));
+        _signalDecoder = new DbcSignalDecoder(_loadedDbc, timeoutThreshold: TimeSpan.FromSeconds(2.0));
         _signalDecoder.Start(_dbcSubscription.Reader);
     }
     private async Task DetachSignalDecoderAsync()
@@ -1076,7 +1076,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
     {
         unit = string.IsNullOrWhiteSpace(val.Unit) ? defaultUnit : val.Unit;
         if (val.Quality == SignalQuality.Initial) { displayValue = "—"; status = "INITIAL"; tone = "#64748B"; }
-        else if (val.Quality == SignalQuality.Stale) { displayValue = format(val.PhysicalValue); status = "TIMEOUT"; tone = "#94A3B8"; }
+        else if (val.Quality == SignalQuality.Timeout) { displayValue = format(val.PhysicalValue); status = "TIMEOUT"; tone = "#94A3B8"; }
         else if (val.Quality == SignalQuality.OutOfRange) { displayValue = format(val.PhysicalValue); status = "RANGE"; tone = "#F87171"; }
         else { displayValue = format(val.PhysicalValue); status = "ONLINE"; tone = "#22D3EE"; }
     }
@@ -1109,7 +1109,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         // session is Disconnected or Faulted. In that case the samples are dropped, so a restart
         // never measures across the gap. With no frames yet, idleSeconds is infinity, so the rate
         // counts as stale until the first frame arrives.
-        bool stale = idleSeconds > 2 || session.State is ConnectionState.Disconnected or ConnectionState.Faulted;
+        bool stale = idleSeconds > 2 || session.State is ConnectionState.Closed or ConnectionState.Faulted;
         if (stale)
         {
             _rateSamples.Clear(); currentRate = 0;
@@ -1145,7 +1145,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         LastFrame = double.IsInfinity(idleSeconds) ? "No Frames" : $"{idleSeconds:F1} s ago";
         // The reader writes the reader error on a thread-pool thread, so it is read with Volatile.
         // A reader fault takes priority over the session's own LastError.
-        string? readerFault = Volatile.Read(ref _readerError) ?? session.LastError?.Message; bool connectionFailed = readerFault is not null || session.State is ConnectionState.Disconnected or ConnectionState.Faulted;
+        string? readerFault = Volatile.Read(ref _readerError) ?? session.LastError?.Message; bool connectionFailed = readerFault is not null || session.State is ConnectionState.Closed or ConnectionState.Faulted;
         if (connectionFailed)
         {
             string faultDetail = readerFault ?? "Connection closed. Disconnect and reconnect the channel.";
@@ -1692,8 +1692,8 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
     public string SetupApiText => SetupProfile?.ApiName + ": " + (IsCheckingSetup ? "Checking..." : _setupSnapshot?.ApiText ?? "Not verified");
     public string SetupDetails => _setupSnapshot?.Details ?? "Select Recheck to verify the selected manufacturer's setup.";
     public bool ShowDriverLink => ShowSetupEntry && _setupSnapshot?.Driver.State == DeviceDriverState.Missing;
-    public bool ShowApiLink => ShowSetupEntry && (_setupSnapshot is null || _setupSnapshot.Api.State != VendorApiState.Available) && (!ShowDriverLink || DriverSetupUrl != ApiSetupUrl);
-    public string DriverLinkTitle => _setupSnapshot is not null && _setupSnapshot.Api.State == VendorApiState.Available || DriverSetupUrl != ApiSetupUrl ? "Open official driver page" : "Open official driver and API page";
+    public bool ShowApiLink => ShowSetupEntry && (_setupSnapshot is null || _setupSnapshot.Api.State != VendorApiState.Ready) && (!ShowDriverLink || DriverSetupUrl != ApiSetupUrl);
+    public string DriverLinkTitle => _setupSnapshot is not null && _setupSnapshot.Api.State == VendorApiState.Ready || DriverSetupUrl != ApiSetupUrl ? "Open official driver page" : "Open official driver and API page";
     public string DriverSetupUrl => SetupProfile?.DriverUrl ?? "";
     public string ApiSetupUrl => SetupProfile?.ApiUrl ?? "";
     public string SetupInstructions => $"1. Stop active CAN sessions and save your work.\n2. Open the official page for the missing component.\n3. Follow the manufacturer's instructions for {SetupProfile?.DriverName} and {SetupProfile?.ApiName}. Install only missing components; a development SDK is not required for Monitor.\n4. Follow any restart or reconnect instructions.\n5. Return to Monitor and select Recheck.\n\nInstallation may require administrator permission. Monitor does not download or execute installers. This manufacturer's drivers and API libraries are not included.\n\nIf an API already loaded in this process was repaired or updated: Restart Monitor to finish setup.";
@@ -1764,7 +1764,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
                 if (setup.BlocksDiscovery)
                 {
                     Status = setup.NeedsInstallation ? "Setup Required" : "Setup Check Failed";
-                    DeviceHint = setup.Api.State == VendorApiState.Incompatible ? "A 32-bit API library was found. Monitor requires the 64-bit library." : setup.Api.State == VendorApiState.Faulted ? "The API could not be loaded. Review Diagnostic Details; a restart may be needed after repairing an already loaded API." : setup.Driver.State == DeviceDriverState.Error ? "Windows reports a device problem. Review Diagnostic Details; do not reinstall unrelated components." : "Complete " + setup.Profile.Name + " setup to start monitoring.";
+                    DeviceHint = setup.Api.State == VendorApiState.WrongArchitecture ? "A 32-bit API library was found. Monitor requires the 64-bit library." : setup.Api.State == VendorApiState.LoadFailed ? "The API could not be loaded. Review Diagnostic Details; a restart may be needed after repairing an already loaded API." : setup.Driver.State == DeviceDriverState.Error ? "Windows reports a device problem. Review Diagnostic Details; do not reinstall unrelated components." : "Complete " + setup.Profile.Name + " setup to start monitoring.";
                     StatusDetail = DeviceHint;
                     return;
                 }
