@@ -36,8 +36,9 @@ public sealed class VectorAdapterFactory : ICanAdapterFactory, IVendorSetupProvi
                 cancellationToken.ThrowIfCancellationRequested();
                 var channel = config.GetChannel(i);
                 if ((channel.ChannelBusCapabilities & VectorNative.XL_BUS_ACTIVE_CAP_CAN) == 0) continue;
-                // CreateChannel reads the channel index and the driver's channel mask back from the id.
-                devices.Add(new CanDeviceDescriptor(VendorId, $"XL_CH{channel.ChannelIndex}_{channel.ChannelMask:X}", channel.Name, 1, true,
+                // CreateChannel reads the channel index and the driver's channel mask back from the id;
+                // the id counts from 1, so the recording label of the first channel reads CH1.
+                devices.Add(new CanDeviceDescriptor(VendorId, $"XL_CH{channel.ChannelIndex + 1}_{channel.ChannelMask:X}", channel.Name, 1, true,
                     "Vector CAN channel; operated with Classical CAN frames.")
                 { IsVirtual = channel.HardwareType == VectorNative.XL_HWTYPE_VIRTUAL });
             }
@@ -55,7 +56,7 @@ public sealed class VectorAdapterFactory : ICanAdapterFactory, IVendorSetupProvi
         if (channelIndex != 0 || device.VendorId != VendorId)
             throw new ArgumentException("Select one enumerated Vector channel.");
         var parts = device.DeviceId.Split('_');
-        return new VectorChannel(device, int.Parse(parts[1][2..], CultureInfo.InvariantCulture),
+        return new VectorChannel(device, int.Parse(parts[1][2..], CultureInfo.InvariantCulture) - 1,
             ulong.Parse(parts[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture));
     }
 

@@ -107,13 +107,16 @@ internal sealed class VectorChannel(CanDeviceDescriptor device, int channelIndex
         var xlEvent = new VectorNative.XlEvent();
         var status = VectorNative.xlReceive(_session!.Handle, ref count, ref xlEvent);
         var msg = xlEvent.TagData.Msg;
-        if (status != VectorNative.XL_SUCCESS || count == 0 || xlEvent.Tag != VectorNative.XL_RECEIVE_MSG || !VectorNative.IsCanDataMessage(msg.Flags))
+        // Receipts of our own sends are skipped: the session publishes its own Tx copy.
+        if (status != VectorNative.XL_SUCCESS || count == 0 || xlEvent.Tag != VectorNative.XL_RECEIVE_MSG || !VectorNative.IsCanDataMessage(msg.Flags)
+            || (msg.Flags & (VectorNative.XL_CAN_MSG_FLAG_TX_COMPLETED | VectorNative.XL_CAN_MSG_FLAG_TX_REQUEST)) != 0)
             return status;
         var extended = (msg.Id & VectorNative.XL_CAN_EXT_MSG_ID) != 0;
+        var remote = (msg.Flags & VectorNative.XL_CAN_MSG_FLAG_REMOTE_FRAME) != 0;
         var length = (byte)Math.Min(msg.Dlc, (ushort)8);
         frame = new CanFrame(Interlocked.Increment(ref _sequence), System.Diagnostics.Stopwatch.GetTimestamp(), CanProtocol.ClassicalCan,
-            msg.Id & ~VectorNative.XL_CAN_EXT_MSG_ID, extended, (msg.Flags & VectorNative.XL_CAN_MSG_FLAG_REMOTE_FRAME) != 0,
-            false, false, length, new ReadOnlySpan<byte>(msg.Data, length).ToArray(), CanDirection.Rx)
+            msg.Id & ~VectorNative.XL_CAN_EXT_MSG_ID, extended, remote,
+            false, false, length, new ReadOnlySpan<byte>(msg.Data, remote ? 0 : length).ToArray(), CanDirection.Rx)
         {
             // The XL driver stamps events in nanoseconds.
             HardwareTimestampMicroseconds = xlEvent.TimeStamp / 1000

@@ -38,6 +38,8 @@ internal static class VectorNative
     internal const ushort XL_CAN_MSG_FLAG_ERROR_FRAME = 0x0001;
     internal const ushort XL_CAN_MSG_FLAG_OVERRUN = 0x0002;
     internal const ushort XL_CAN_MSG_FLAG_REMOTE_FRAME = 0x0010;
+    internal const ushort XL_CAN_MSG_FLAG_TX_COMPLETED = 0x0040;
+    internal const ushort XL_CAN_MSG_FLAG_TX_REQUEST = 0x0080;
 
     [DllImport("vxlapi64.dll", CallingConvention = CallingConvention.StdCall)]
     internal static extern int xlOpenDriver();

@@ -58,8 +58,8 @@ internal sealed class CandleLightChannel(CanDeviceDescriptor device, CandleLight
             _timestamps = (limits.Feature & CandleLightProtocol.FeatureHardwareTimestamp) != 0;
             var flags = (configuration.ListenOnly ? CandleLightProtocol.ModeListenOnly : 0) |
                         (_timestamps ? CandleLightProtocol.ModeHardwareTimestamp : 0);
-            usb.ControlOut(CandleLightProtocol.RequestMode, 0, CandleLightProtocol.SerializeMode(CandleLightProtocol.ModeStart, flags));
             _telemetry = new CandleLightTelemetrySession(usb.BulkInMaxPacketSize, ReadMode);
+            usb.ControlOut(CandleLightProtocol.RequestMode, 0, CandleLightProtocol.SerializeMode(CandleLightProtocol.ModeStart, flags));
         }
         catch
         {
@@ -126,8 +126,8 @@ internal sealed class CandleLightChannel(CanDeviceDescriptor device, CandleLight
 
     public async ValueTask DisposeAsync()
     {
-        await CloseAsync(CancellationToken.None);
-        _frames.Writer.TryComplete();
+        try { await CloseAsync(CancellationToken.None); }
+        finally { _frames.Writer.TryComplete(); }
     }
 
     private void ReceiveLoop(CandleLightUsbDevice usb, CancellationToken stop)

@@ -59,7 +59,7 @@ internal static class KvaserNative
     {
         var length = (byte)Math.Min(dlc, 8u);
         return new CanFrame(sequence, System.Diagnostics.Stopwatch.GetTimestamp(), CanProtocol.ClassicalCan, (uint)id,
-            (flags & Extended) != 0, (flags & Rtr) != 0, false, false, length, data.AsSpan(0, length).ToArray(), CanDirection.Rx)
+            (flags & Extended) != 0, (flags & Rtr) != 0, false, false, length, data.AsSpan(0, (flags & Rtr) != 0 ? 0 : length).ToArray(), CanDirection.Rx)
         {
             HardwareTimestampMicroseconds = time * 1000UL
         };

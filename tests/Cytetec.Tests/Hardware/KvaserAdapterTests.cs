@@ -47,5 +47,7 @@ public class KvaserAdapterTests
         frame.ValidateClassical();
         var standard = KvaserNative.ToFrame(8, 0x7DF, new byte[8], 2, KvaserNative.Standard, 0);
         Assert.Equal((false, 2, 2), (standard.IsExtendedId, (int)standard.Dlc, standard.Data.Length));
+        var received = KvaserNative.ToFrame(9, 0x123, new byte[8], 4, KvaserNative.Standard | KvaserNative.Rtr, 0);
+        Assert.Equal((true, 4, 0), (received.IsRemoteFrame, (int)received.Dlc, received.Data.Length));
     }
 }

@@ -16,7 +16,7 @@ public class VectorTests
         Assert.Throws<InvalidOperationException>(() => factory.CreateChannel(placeholder));
         Assert.Throws<ArgumentException>(() => factory.CreateChannel(new CanDeviceDescriptor("PEAK", "XL_CH2_4", "PCAN", 1, true, "Ready")));
 
-        await using var channel = factory.CreateChannel(new CanDeviceDescriptor("VECTOR", "XL_CH2_4", "VN1630A Channel 3", 1, true, "Ready"));
+        await using var channel = factory.CreateChannel(new CanDeviceDescriptor("VECTOR", "XL_CH3_4", "VN1630A Channel 3", 1, true, "Ready"));
         Assert.Equal(2, channel.ChannelIndex);
         await Assert.ThrowsAsync<NotSupportedException>(() => channel.OpenAsync(new CanChannelConfiguration(500_000, CanProtocol.CanFd)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => channel.SendAsync(CanFrame.Create(0x123, new byte[] { 1 })).AsTask());
