@@ -11,13 +11,14 @@ public interface ICanAdapterFactory
     string DisplayName { get; }
 
     /// <summary>
-    /// Returns one descriptor per channel, each with its own ChannelIndex.
+    /// Returns one descriptor per channel; an unusable driver or no channel gives one unavailable
+    /// placeholder instead.
     /// </summary>
     Task<IReadOnlyList<CanDeviceDescriptor>> EnumerateAsync(System.Threading.CancellationToken cancellationToken);
 
     /// <summary>
-    /// channelIndex is passed separately from device.ChannelIndex; the shown code does not tie the
-    /// two together.
+    /// channelIndex selects a channel of the device and defaults to 0, the only one a per-channel
+    /// descriptor has.
     /// </summary>
     ICanChannel CreateChannel(CanDeviceDescriptor device, int channelIndex = 0);
 }
