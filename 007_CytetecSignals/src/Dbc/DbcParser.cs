@@ -14,12 +14,21 @@ public static class DbcParser
 {
     private static readonly Regex VersionRx = new(@"^VERSION\s+""([^""]*)""");
     private static readonly Regex MessageRx = new(@"^BO_\s+(\d+)\s+(\w+)\s*:\s*(\d+)");
-    private static readonly Regex SignalRx = new(@"^SG_\s+(\w+)(?:\s+(M|m\d+))?\s*:\s*(\d+)\|(\d+)@([01])([+-])\s*\(([^,]+),([^)]+)\)\s*\[([^|]+)\|([^\]]+)\]\s*""([^""]*)""");
+    private static readonly Regex SignalRx = new(@"^SG_\s+(\w+)(?:\s+(M|m(\d+)M?))?\s*:\s*(\d+)\|(\d+)@([01])([+-])\s*\(([^,]+),([^)]+)\)\s*\[([^|]+)\|([^\]]+)\]\s*""([^""]*)""");
+    // A quote inside a string is written \".
+    private const string Quoted = @"""((?:[^""\\]|\\.)*)""";
+    private static readonly Regex UnescapedQuoteRx = new(@"(?<!\\)""");
     private static readonly Regex ValueRx = new(@"^VAL_\s+(\d+)\s+(\w+)((?:\s+-?\d+\s+""[^""]*"")*)\s*;");
     private static readonly Regex ValuePairRx = new(@"(-?\d+)\s+""([^""]*)""");
-    private static readonly Regex CommentRx = new(@"^CM_\s+SG_\s+(\d+)\s+(\w+)\s+""([^""]*)""\s*;");
+    private static readonly Regex CommentRx = new(@"^CM_\s+SG_\s+(\d+)\s+(\w+)\s+" + Quoted + @"\s*;");
 
-    public static DbcDatabase ParseFile(string path) => Parse(File.ReadAllText(path));
+    /// <summary>Reads UTF-8, or Windows-1252/Latin-1 as DBC editors often save, when the file is not UTF-8.</summary>
+    public static DbcDatabase ParseFile(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        try { return Parse(new UTF8Encoding(false, throwOnInvalidBytes: true).GetString(bytes).TrimStart('\uFEFF')); }
+        catch (DecoderFallbackException) { return Parse(Encoding.Latin1.GetString(bytes)); }
+    }
 
     public static DbcDatabase Parse(string text)
     {
@@ -39,7 +48,7 @@ public static class DbcParser
             inNamespaces = false;
             if (line.Length == 0) continue;
             // A string may run over several lines (CM_ texts): join lines until the quotes pair up.
-            while (line.Count(c => c == '"') % 2 != 0 && i + 1 < lines.Length) line += "\n" + lines[++i];
+            while (UnescapedQuoteRx.Count(line) % 2 != 0 && i + 1 < lines.Length) line += "\n" + lines[++i];
             var keyword = line.Split(' ', '\t', ':')[0];
             try
             {
@@ -74,16 +83,16 @@ public static class DbcParser
                         {
                             Name = m.Groups[1].Value,
                             MultiplexerType = mux == "M" ? DbcMultiplexerType.Multiplexer : mux.Length > 0 ? DbcMultiplexerType.MultiplexedSignal : DbcMultiplexerType.None,
-                            MultiplexerValue = mux.Length > 1 ? long.Parse(mux[1..], CultureInfo.InvariantCulture) : 0,
-                            StartBit = int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture),
-                            Length = int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture),
-                            ByteOrder = m.Groups[5].Value == "1" ? DbcByteOrder.Intel : DbcByteOrder.Motorola,
-                            IsSigned = m.Groups[6].Value == "-",
-                            Factor = Number(m.Groups[7].Value),
-                            Offset = Number(m.Groups[8].Value),
-                            Minimum = Number(m.Groups[9].Value),
-                            Maximum = Number(m.Groups[10].Value),
-                            Unit = m.Groups[11].Value
+                            MultiplexerValue = m.Groups[3].Success ? long.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) : 0,
+                            StartBit = int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture),
+                            Length = int.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture),
+                            ByteOrder = m.Groups[6].Value == "1" ? DbcByteOrder.Intel : DbcByteOrder.Motorola,
+                            IsSigned = m.Groups[7].Value == "-",
+                            Factor = Number(m.Groups[8].Value),
+                            Offset = Number(m.Groups[9].Value),
+                            Minimum = Number(m.Groups[10].Value),
+                            Maximum = Number(m.Groups[11].Value),
+                            Unit = m.Groups[12].Value
                         });
                         break;
                     }
@@ -101,7 +110,7 @@ public static class DbcParser
                         var m = CommentRx.Match(line);
                         var signal = m.Success ? FindSignal(byRawId, m.Groups[1].Value, m.Groups[2].Value) : null;
                         if (signal is null) { diagnostics.Add($"Line {lineNumber}: skipped a comment not on a known signal"); break; }
-                        signal.Comment = m.Groups[3].Value;
+                        signal.Comment = m.Groups[3].Value.Replace("\\\"", "\"");
                         break;
                     }
                     default:

@@ -78,6 +78,18 @@ public class AscTraceTests
         Assert.All(frames.Where(f => f.Id == 0x7DF), f => Assert.Equal((true, (byte)4), (f.IsRemoteFrame, f.Dlc)));
         Assert.All(frames.Where(f => f.Id == 0x18FEF200), f => Assert.True(f.IsExtendedId));
         Assert.Equal(new byte[] { 1, 2, 3 }, frames.First(f => f.Id == 0x123).Data.ToArray());
+
+        // The recorded file replays through a session frame by frame, remote frame included.
+        FrameSubscription replayed = null!;
+        await using var replay = await CanSession.ConnectAsync(new AscReplayCanChannel(recorder.CurrentFilePath, new AscReplayOptions(0, false, 0)),
+            new CanChannelConfiguration(500_000), beforeReceive: s => replayed = s.Subscribe());
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        foreach (var expected in frames)
+        {
+            var frame = await replayed.Reader.ReadAsync(timeout.Token);
+            Assert.Equal((expected.Id, expected.IsRemoteFrame, expected.Dlc, Convert.ToHexString(expected.Data.Span)),
+                (frame.Id, frame.IsRemoteFrame, frame.Dlc, Convert.ToHexString(frame.Data.Span)));
+        }
     }
 
     [Fact]

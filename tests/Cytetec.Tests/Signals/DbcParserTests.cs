@@ -41,14 +41,15 @@ public class DbcParserTests
     public void ParseFile_ReadsRealFileSectionsSkipsOthersAndNamesABadLine()
     {
         const string text = "VERSION \"\"\n\nNS_ :\n\tNS_DESC_\n\tCM_\n\tBA_DEF_\n\nBS_:\n\nBU_: ECU\n\n" +
-            "BO_ 256 Body: 8 ECU\n SG_ Mode M : 7|4@0+ (1,0) [0|15] \"\" ECU\n SG_ Level m2 : 11|12@0- (0.5,-1.5) [0|0] \"mm\" ECU\n\n" +
+            "BO_ 256 Body: 8 ECU\n SG_ Mode M : 7|4@0+ (1,0) [0|15] \"\" ECU\n SG_ Level m2M : 11|12@0- (0.5,-1.5) [0|0] \"°C\" ECU\n\n" +
             "BO_ 3221225472 VECTOR__INDEPENDENT_SIG_MSG: 0 Vector__XXX\n SG_ Orphan : 0|8@1+ (1,0) [0|0] \"\" Vector__XXX\n\n" +
-            "CM_ SG_ 256 Level \"first line\nsecond line\";\nCM_ BO_ 256 \"message note\";\n" +
+            "CM_ SG_ 256 Level \"first line\nsecond line\";\nCM_ SG_ 256 Mode \"say \\\"hi\\\"\";\nCM_ BO_ 256 \"message note\";\n" +
             "BA_DEF_ BO_ \"GenMsgCycleTime\" INT 0 10000;\nVAL_TABLE_ Modes 0 \"Off\" ;\nVAL_ 256 Mode 2 \"Level shown\" ;\n";
         var folder = Path.Combine(AppContext.BaseDirectory, "dbc-fixtures");
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, "body.dbc");
-        File.WriteAllText(path, text.Replace("\n", "\r\n"));
+        // Saved as Windows-1252/Latin-1, as DBC editors often do.
+        File.WriteAllText(path, text.Replace("\n", "\r\n"), Encoding.Latin1);
 
         var db = DbcParser.ParseFile(path);
         var body = Assert.Single(db.Messages);
@@ -57,7 +58,8 @@ public class DbcParserTests
         var mode = body.Signals[0];
         var level = body.Signals[1];
         Assert.Equal((DbcMultiplexerType.Multiplexer, DbcByteOrder.Motorola), (mode.MultiplexerType, mode.ByteOrder));
-        Assert.Equal((DbcMultiplexerType.MultiplexedSignal, 2L, true, -1.5, "mm"), (level.MultiplexerType, level.MultiplexerValue, level.IsSigned, level.Offset, level.Unit));
+        Assert.Equal((DbcMultiplexerType.MultiplexedSignal, 2L, true, -1.5, "°C"), (level.MultiplexerType, level.MultiplexerValue, level.IsSigned, level.Offset, level.Unit));
+        Assert.Equal("say \"hi\"", mode.Comment);
         Assert.Equal("first line\nsecond line", level.Comment);
         Assert.Equal("Level shown", mode.GetValueDescription(2));
         // Pseudo-message, its signal, the message comment, BA_DEF_ and VAL_TABLE_.

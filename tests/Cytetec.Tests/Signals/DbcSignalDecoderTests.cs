@@ -14,6 +14,7 @@ BO_ 256 Mixed: 8 ECU
  SG_ IntelS : 12|12@1- (1,0) [0|0] "" ECU
  SG_ MotoU : 31|16@0+ (1,0) [0|65535] "" ECU
  SG_ MotoS : 47|8@0- (2,0) [-10|10] "" ECU
+ SG_ MotoMid : 19|12@0+ (1,0) [0|0] "" ECU
  SG_ Tail : 56|8@1+ (1,0) [0|0] "" ECU
 BO_ 512 Muxed: 8 ECU
  SG_ Mux M : 0|8@1+ (1,0) [0|0] "" ECU
@@ -41,6 +42,8 @@ VAL_ 256 MotoU 4660 "Magic" ;
         Assert.Equal((-2L, SignalQuality.Good), (Get(decoder, "IntelS").RawValue, Get(decoder, "IntelS").Quality));
         Assert.Equal((4660.0, "Magic"), (Get(decoder, "MotoU").PhysicalValue, Get(decoder, "MotoU").ValueDescription));
         Assert.Equal((-10.0, SignalQuality.Good), (Get(decoder, "MotoS").PhysicalValue, Get(decoder, "MotoS").Quality));
+        // Starts mid-byte: bits 19..16 of byte 2, then all of byte 3.
+        Assert.Equal(0xF12L, Get(decoder, "MotoMid").RawValue);
         Assert.Equal(7.0, Get(decoder, "Tail").PhysicalValue);
 
         decoder.DecodeFrame(CanFrame.Create(0x100, Mixed.AsMemory(0, 7)));
