@@ -22,6 +22,18 @@ public sealed record ConfirmedComputerTrial(string ContractId,string TrialRef,st
  /// Requires exactly 64 uppercase hex digits, so lowercase hashes fail.
  /// </summary>
  static bool Hash(string s)=>s!=null&&s.Length==64&&s.All(c=>c is>='0'and<='9'||c is>='A'and<='F');
+ /// <summary>
+ /// The signed confirmation's session, request and offer references, which a claim repeats back
+ /// to the service.
+ /// </summary>
+ public string? SessionRef{get;init;}public string? SignedRequest{get;init;}public string? EnrollmentCycleRef{get;init;}
+ public string? PublicPackageRef{get;init;}public string? LicenseSelection{get;init;}public string? OfferRef{get;init;}
+ public string? PricebookVersionRef{get;init;}public string? DecisionSetRef{get;init;}
+ /// <summary>
+ /// Held as hex so that two parses of the same confirmation compare equal.
+ /// </summary>
+ public byte[] RequestDigestSha256{get=>Convert.FromHexString(requestDigestHex);init=>requestDigestHex=Convert.ToHexString(value);}
+ private readonly string requestDigestHex="";
 }
 public sealed record ComputerTrialObservation(ComputerTrialClientState State,string Code,
  ConfirmedComputerTrial Expectation=null)

@@ -39,7 +39,7 @@ public sealed class ComputerTrialController : INotifyPropertyChanged, IDisposabl
             // dropped.
             if (string.IsNullOrWhiteSpace(token) || !Current(token)) return;
             var observed = await client.ReadOriginalAsync(token, original, lifetime.Token);
-            if (!Current(token)) return; if (observed.State is not ComputerTrialClientState.ConfirmedUnclaimed || observed.Expectation is null)
+            if (!Current(token)) return; if (observed.State is not ComputerTrialClientState.Confirmed || observed.Expectation is null)
             { Message="Original website confirmation is not confirmed. Check this same request again; no activation or replacement was submitted."; return; }
             // A trial outside its UTC window is not claimed, so the period is never restarted.
             expected=observed.Expectation; if (expected.StartsUtc>DateTimeOffset.UtcNow || expected.ExpiresUtc<=DateTimeOffset.UtcNow)
@@ -57,7 +57,7 @@ public sealed class ComputerTrialController : INotifyPropertyChanged, IDisposabl
     {
         if (!CanRefresh) return; busy = true; idle = new(TaskCreationOptions.RunContinuationsAsynchronously); expected=null; Notify();
         try { var observed = await client.ReadOriginalAsync(credential(), original, lifetime.Token); if (closed) return;
-            expected = observed.State == ComputerTrialClientState.ConfirmedUnclaimed ? observed.Expectation : null;
+            expected = observed.State == ComputerTrialClientState.Confirmed ? observed.Expectation : null;
             Message = expected is null ? "Original trial result is not confirmed. Refresh queries the same request; no replacement is created." :
                 $"Original trial UTC: {expected.StartsUtc:O} to {expected.ExpiresUtc:O}. Retrieval checks current eligibility; importing later does not restart the period.";
         }

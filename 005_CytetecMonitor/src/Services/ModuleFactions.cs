@@ -253,7 +253,7 @@ namespace Cytetec.Monitor.Services
                     // under a different scope, identity, computer or pairing is discarded.
                     if (closed || linked.IsCancellationRequested || !Matches(before))
                         return Failed("TRIAL_RECOVERY_CONTEXT_CHANGED");
-                    if (observed.State != ComputerTrialClientState.Observed || observed.Original is null ||
+                    if (observed.State != ComputerTrialClientState.Confirmed || observed.Original is null ||
                         observed.Expectation is null) return Failed("TRIAL_RECOVERY_UNCONFIRMED");
                     var pin = PinKey(before);
                     // The first confirmed result for a scope, identity and computer is pinned for
@@ -336,23 +336,23 @@ namespace Cytetec.Monitor.Services
             /// </summary>
             public Task<ComputerTrialObservation> ConfirmAsync(string bearer, ComputerTrialRequest request,
                 bool consent, CancellationToken ct = default)
-                => Task.FromResult(new ComputerTrialObservation(ComputerTrialClientState.Failed,
+                => Task.FromResult(new ComputerTrialObservation(ComputerTrialClientState.Invalid,
                     "RECOVERY_IS_HISTORY_ONLY", null));
             public async Task<ComputerTrialObservation> ReadOriginalAsync(string bearer,
                 ComputerTrialRequest request, CancellationToken ct = default)
             {
                 observed = null; observedProof = null;
                 if (!current() || request != original)
-                    return new(ComputerTrialClientState.NotObserved, "TRIAL_RECOVERY_CONTEXT_CHANGED", null);
+                    return new(ComputerTrialClientState.Unknown, "TRIAL_RECOVERY_CONTEXT_CHANGED", null);
                 var expectedProof = proof();
                 if (!ConfirmedComputerTrial.Reference(expectedProof))
-                    return new(ComputerTrialClientState.NotObserved, "TRIAL_RECOVERY_CONTEXT_REQUIRED", null);
+                    return new(ComputerTrialClientState.Unknown, "TRIAL_RECOVERY_CONTEXT_REQUIRED", null);
                 var result = await recovery.ReadRecoveredOriginalAsync(bearer, expectedProof, original, pinned, ct);
                 // Re-checked after the await because the signed-in context or pairing proof may
                 // have changed while the read was in flight; a stale result is not recorded.
                 if (!current() || proof() != expectedProof)
-                    return new(ComputerTrialClientState.NotObserved, "TRIAL_RECOVERY_CONTEXT_CHANGED", null);
-                if (result.State == ComputerTrialClientState.Observed)
+                    return new(ComputerTrialClientState.Unknown, "TRIAL_RECOVERY_CONTEXT_CHANGED", null);
+                if (result.State == ComputerTrialClientState.Confirmed)
                 {
                     observed = result.Expectation;
                     observedProof = expectedProof;

@@ -89,7 +89,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
     }
     public Task<ComputerTrialObservation> ConfirmAsync(string bearer, ComputerTrialRequest original,
         bool explicitlyConfirmed, CancellationToken ct = default)
-        => Task.FromResult(new ComputerTrialObservation(ComputerTrialClientState.PendingConsent, "USE_WEBSITE_EXPLICIT_CONFIRMATION"));
+        => Task.FromResult(new ComputerTrialObservation(ComputerTrialClientState.Invalid, "USE_WEBSITE_EXPLICIT_CONFIRMATION"));
 
     private static bool Credential(string? bearer) =>
         !string.IsNullOrWhiteSpace(bearer) && bearer.Length <= 4096 && bearer.All(c => c is >= '!' and <= '~');
@@ -99,7 +99,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
     public Task<ComputerTrialObservation> ConfirmInMonitorAsync(string bearer, ComputerTrialRequest original,
         bool consent, CancellationToken ct = default)
     {
-        if (!consent) return Task.FromResult<ComputerTrialObservation>(new(ComputerTrialClientState.PendingConsent, "EXPLICIT_CONSENT_REQUIRED"));
+        if (!consent) return Task.FromResult<ComputerTrialObservation>(new(ComputerTrialClientState.Invalid, "EXPLICIT_CONSENT_REQUIRED"));
         return ObserveTrial(bearer, original, true, ct);
     }
     private async Task<ComputerTrialObservation> ObserveTrial(
@@ -115,11 +115,11 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         try { old?.Cancel(); } catch (AggregateException) { }
         if (!Credential(bearer) || original is null || !ConfirmedComputerTrial.Reference(original.RequestRef) ||
             !ConfirmedComputerTrial.Reference(original.SessionRef))
-            return new(ComputerTrialClientState.PendingConsent, "TRIAL_INPUT_INVALID");
+            return new(ComputerTrialClientState.Invalid, "TRIAL_INPUT_INVALID");
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime.Token);
         deadline.CancelAfter(timeout);
         if (confirm && !ReserveEnrollmentWrite("trial-confirm", original.RequestRef, original))
-            return new(ComputerTrialClientState.RetryLater, "ORIGINAL_REQUEST_RETAINED");
+            return new(ComputerTrialClientState.ReconciliationRequired, "ORIGINAL_REQUEST_RETAINED");
         var response = await Exchange(confirm ? "v1/me/computer-trials/confirm" : "v1/me/computer-trials/history",
             bearer, confirm ? (object)new { requestRef = original.RequestRef, sessionRef = original.SessionRef, consent = true }
                 : new { requestRef = original.RequestRef, sessionRef = original.SessionRef },
@@ -127,9 +127,9 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         result = response.Status == 200 && response.Bytes is not null
             ? ComputerTrialWire.ParseConfirmation(response.Bytes, original, fingerprint, keyId, keyHash)
             : response.Status is 401 or 403
-                ? new(ComputerTrialClientState.UnauthorizedMailbox, "TRIAL_FORBIDDEN")
+                ? new(ComputerTrialClientState.Forbidden, "TRIAL_FORBIDDEN")
                 : response.Status == 409
-                    ? new(ComputerTrialClientState.ConflictRequiresReview, "TRIAL_CONFLICT")
+                    ? new(ComputerTrialClientState.Conflict, "TRIAL_CONFLICT")
                     : Unknown();
         lock (sync)
         {
@@ -161,7 +161,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         }
         try { old?.Cancel(); } catch (AggregateException) { }
         if (!Credential(bearer) || !ConfirmedComputerTrial.Reference(pairingRef))
-            return new(ComputerTrialClientState.PendingConsent, "TRIAL_RECOVERY_CONTEXT_REQUIRED");
+            return new(ComputerTrialClientState.Invalid, "TRIAL_RECOVERY_CONTEXT_REQUIRED");
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime.Token);
         deadline.CancelAfter(timeout);
         var result = await Exchange("v1/me/computer-trials/recover", bearer, new { computerPairingRef = pairingRef }, 16 * 1024, deadline.Token);
@@ -184,7 +184,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         return recovered;
 
         static ComputerTrialRecoveryObservation Unresolved() =>
-            new(ComputerTrialClientState.UnknownOutcome, "TRIAL_RECOVERY_UNKNOWN", null, null);
+            new(ComputerTrialClientState.Unknown, "TRIAL_RECOVERY_UNKNOWN", null, null);
     }
     public Task<ComputerTrialImportResult> ClaimAsync(string bearer, ConfirmedComputerTrial expected,
         CancellationToken ct = default) => ClaimUnderContextAsync(bearer, expected, null, ct);
@@ -200,8 +200,8 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             if (closed) return ComputerTrialImportResult.Forbidden("TRIAL_CLAIM_DENIED");
         }
         try { old?.Cancel(); } catch (AggregateException) { }
-        if (!Credential(bearer) || expected.KeyId != keyId || expected.KeyHash != keyHash ||
-            expected.ComputerHash != fingerprint || clock.Invoke() >= expected.ExpiresUtc ||
+        if (!Credential(bearer) || expected.KeyId != keyId || expected.PublicKeySha256 != keyHash ||
+            expected.DeviceFingerprintHash != fingerprint || clock.Invoke() >= expected.ExpiresUtc ||
             contextCurrent is not null && !contextCurrent.Invoke())
             return ComputerTrialImportResult.Forbidden("TRIAL_CLAIM_DENIED");
         var paidRequest = contextCurrent is not null ? "claim-" + PendingHash(
@@ -212,7 +212,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             if (bearer.Length > 4096 || !bearer.All(c => c is >= '!' and <= '~')) return ComputerTrialImportResult.Forbidden("TRIAL_CLAIM_DENIED");
             if (!ReserveEnrollmentWrite("paid-claim", paidRequest, new
             {
-                operation = paidRequest, expected.SessionRef, expected.ComputerHash,
+                operation = paidRequest, expected.SessionRef, expected.DeviceFingerprintHash,
                 expected.EnrollmentCycleRef, expected.PublicPackageRef,
                 expected.LicenseSelection, expected.OfferRef, expected.PricebookVersionRef,
                 expected.DecisionSetRef,
@@ -232,7 +232,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             path = "v1/me/trial/sign/claim"; token = deadline.Token;
             body = new MonitorPaidClaimBody
             {
-                SessionRef = expected.SessionRef, ComputerHash = expected.ComputerHash,
+                SessionRef = expected.SessionRef, ComputerHash = expected.DeviceFingerprintHash,
                 EnrollmentCycleRef = expected.EnrollmentCycleRef,
                 PublicPackageRef = expected.PublicPackageRef, LicenseSelection = expected.LicenseSelection,
                 OfferRef = expected.OfferRef, PricebookVersionRef = expected.PricebookVersionRef,
@@ -253,12 +253,13 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         }
         var response = result.Status == 200 && result.Bytes is not null
             ? ComputerTrialWire.ParseClaim(result.Bytes) : (false, null);
-        if (contextCurrent is not null)
+        // A returned licence counts only once the licence service has verified and stored it.
+        if (contextCurrent is not null || response.Committed && response.License is not null)
         {
             if (!response.Committed || response.License is null ||
                 !await licenses.ValidateAsync(response.License))
                 return ComputerTrialImportResult.ImportIndeterminate();
-            committedPaid = expected;
+            if (contextCurrent is not null) committedPaid = expected;
         }
         lock (sync)
         {
@@ -313,7 +314,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         }
     }
     private static ComputerTrialObservation Unknown() =>
-        new(ComputerTrialClientState.UnknownOutcome, "TRIAL_ORIGINAL_RESULT_UNKNOWN");
+        new(ComputerTrialClientState.Unknown, "TRIAL_ORIGINAL_RESULT_UNKNOWN");
     public void Dispose()
     {
         lock (sync)
@@ -493,11 +494,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             : TrialEnrollmentWire.UnknownHistory(kind, originalOperation);
     }
     #region Direct Trial A/B fulfilment
-    private static bool Exact(JsonElement r, params string[] fields)
-    {
-        return r.ValueKind == JsonValueKind.Object && r.EnumerateObject().Select(p => p.Name).Order(StringComparer.Ordinal)
-            .SequenceEqual(fields.Order(StringComparer.Ordinal));
-    }
+    private static bool Exact(JsonElement r, params string[] fields) => r.Exact(fields);
     private static bool Unique(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.Object => value.EnumerateObject().Select(p => p.Name).Distinct(StringComparer.Ordinal).Count() == value.EnumerateObject().Count()
@@ -615,7 +612,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             ? TrialEnrollmentWire.ParseReply(r.Bytes, "v1/enrollment/" + action, operation, envelope.RootElement.GetProperty("payload"), claimed.A.ComputerHash, null, (code, requiredOperation, outcome, acceptedAt) => licenses.CommitTrialSignInOutcome(code,
                 claimed.A.CreatedUtc, claimed.A.ExpiresUtc, request: new(a =>
                 {
-                    using var d = JsonDocument.Parse(body.ToString()!); foreach (var x in d.RootElement.EnumerateObject()) x.WriteTo(a);
+                    using var d = JsonDocument.Parse(JsonSerializer.SerializeToUtf8Bytes(body)); foreach (var x in d.RootElement.EnumerateObject()) x.WriteTo(a);
                     a.WriteString("token", claimed.A.Token); a.WriteEndObject();
                 }), requiredOperation, outcome, acceptedAt), challenge ?? (action == "challenges" ? operation : null),
                 keyId, keyHash)
@@ -729,7 +726,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
                 return null;
             var expires = created.AddMinutes(15); var value = r.GetProperty("pairingCredential").GetString()!;
             if (Base64UrlNoPadding(value).Length != 32 || clock.Invoke() >= expires) return null;
-            return new(new(http.BaseAddress!, PendingHash(Encoding.ASCII.GetString(Convert.FromBase64String(value))), identity.BindingDigest, created, expires), value);
+            return new(new(http.BaseAddress!, PendingHash(Encoding.ASCII.GetString(Base64UrlNoPadding(value))), identity.BindingDigest, created, expires), value);
         }
         catch (Exception ex) when (ex is JsonException or ArgumentException or InvalidOperationException or FormatException) { return null; }
     }
@@ -771,10 +768,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
                 Base64UrlNoPadding(r.GetProperty("credential").GetString()!).Length != 32) return null;
             var credectial = r.GetProperty("credential").GetString()!;
             var publicFacts = new MonitorTrialPairingContext(http.BaseAddress!,
-                PairingRef(Encoding.ASCII.GetString(Convert.FromBase64String(credectial))), "OwnerReplacement", identity.BindingDigest,
-                r.GetProperty("ownerCredentialRef").GetString()!, r.GetProperty("scopeCredentialRef").GetString()!,
-                r.GetProperty("relationCredentialKindRef").GetString()!, r.GetProperty("promiseRef").GetString()!,
-                created, expires, original.Binding.CredentialExpiresUtc, original.Binding.RecoveryEpoch);
+                PairingRef(Encoding.ASCII.GetString(Base64UrlNoPadding(credectial))), identity.BindingDigest, created, expires);
             if (expectedPairing is not null && expectedPairing != publicFacts.PairingRef) return null;
             return publicFacts with { Credential = credectial };
         }
@@ -801,9 +795,9 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
         var response = await Exchange(b.DeviceCredentialRef is null ? "v1/me/device-sessions/history" : "v1/me/device-sessions",
             original.Credential, b.DeviceCredentialRef is null ? new { request = b.ContactRef }
                 : (object)new { request = b.ContactRef, deviceCredential = b.DeviceCredentialRef }, 4096, deadline.Token);
-        return response.Status == 200 && response.Bytes is not null ? ReadVerifiedSessionPayload(response.Bytes, original) : new("Unknown");
+        return response.Status == 200 && response.Bytes is not null ? ReadVerifiedSessionPayload(response.Bytes, original, bound.Context.PairingRef) : new("Unknown");
     }
-    private MonitorTrialBObservation ReadVerifiedSessionPayload(byte[] bytes, MonitorTrialBExchange original)
+    private MonitorTrialBObservation ReadVerifiedSessionPayload(byte[] bytes, MonitorTrialBExchange original, string pairing)
     {
         try
         {
@@ -843,11 +837,9 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             var lifecycle = state switch { "Authorized" => TrialLifecycleState.Authorized, "Suspended" => TrialLifecycleState.Suspended,
                 "TrialExpired" => TrialLifecycleState.TrialExpired, "Revoked" => TrialLifecycleState.Revoked,
                 _ => TrialLifecycleState.TrialExpired };
-            var access = new MonitorTrialEnrollmentAccess(http.BaseAddress!, HttpTransport.Sha256(original.Credential),
-                b.ScopeRef, b.ContactRef, scope, relation, promise, b.CredentialExpiresUtc,
-                b.RecoveryEpoch, ownerEpoch ?? 0L, plan ?? 0L, lifecycle, now,
-                expires ?? DateTimeOffset.MinValue, b.PairingRef);
-            return new("Verified", access);
+            var access = new MonitorTrialEnrollmentAccess(b.ScopeRef, b.SubjectRef, pairing,
+                b.ComputerHash, expires ?? DateTimeOffset.MinValue, () => original.Credential) { Lifecycle = lifecycle };
+            return new("Confirmed", access);
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or ArgumentException or FormatException) { return new("Unknown"); }
     }

@@ -15,4 +15,5 @@ public sealed record MonitorPurchasedUnit(string UnitRef, string State)
 /// </summary>
 public sealed record MonitorPurchasedUnitsResult(string Code, IReadOnlyList<MonitorPurchasedUnit>? Units = null);
 public sealed record MonitorTrialVerifiedContext(MonitorTrialPersistentContext Context, DateTimeOffset ExpiresUtc);
-internal sealed record MonitorTrialPairingContext(Uri Origin, string ComputerHash, string PairingRef, DateTimeOffset ExpiresUtc);
+internal sealed record MonitorTrialPairingContext(Uri Origin, string PairingRef, string ComputerHash, DateTimeOffset CreatedUtc, DateTimeOffset ExpiresUtc)
+{ internal string? Credential { get; init; } }

@@ -9,7 +9,7 @@ using Cytetec.Licensing;
 namespace Cytetec.Monitor.Services
 {
     /// <summary>Product-layer link between a trusted account grant identity and a core ref-based prepared activation.</summary>
-    public sealed record MonitorPaidPreparation(MonitorPaidConfirmationBinding Binding, string Digest, DateTimeOffset ExpiresUtc);
+    public sealed record MonitorPaidPreparation(MonitorPaidConfirmationBinding Binding, MonitorPaidSigned Signed) { public DateTimeOffset ExpiresUtc => Signed.ExpiresUtc; }
     /// <summary>App-owned exact cycle pin.</summary>
     public sealed record MonitorPaidClaimContext(string ConfirmationRef, string UnitRef, string CycleRef, string LicenseId, string Edition, DateTimeOffset StartsUtc, DateTimeOffset ExpiresUtc);
     /// <summary>Product-layer state machine for reading, preparing and activating a purchased license.</summary>

@@ -10,7 +10,8 @@ public sealed record MonitorTrialBBinding(
     string ComputerHash,
     DateTimeOffset CreatedUtc,
     DateTimeOffset CredentialExpiresUtc,
-    long RecoveryEpoch
+    long RecoveryEpoch,
+    string? DeviceCredentialRef = null
 );
 public sealed class MonitorTrialBExchange
 {
@@ -19,8 +20,12 @@ public sealed class MonitorTrialBExchange
     /// The credential is left out of JSON, and ToString hides it as well.
     /// </summary>
     [JsonIgnore] public string Credential { get; }
-    public MonitorTrialBExchange(MonitorTrialBBinding binding, string credential)
-    { Binding = binding; Credential = credential; }
+    /// <summary>
+    /// The binding code the exchange returned; pairing issuance presents it.
+    /// </summary>
+    internal string? Code { get; }
+    public MonitorTrialBExchange(MonitorTrialBBinding binding, string credential, string? code = null)
+    { Binding = binding; Credential = credential; Code = code; }
     public override string ToString() => "[verified enrollment exchange]";
 }
 public sealed record MonitorTrialBObservation(
@@ -28,8 +33,8 @@ public sealed record MonitorTrialBObservation(
     MonitorTrialEnrollmentAccess? Access = null);
 internal sealed class MonitorTrialPairingOffer
 {
-    public MonitorTrialPairingOffer(string pairingRef, string code)
-    { PairingRef = pairingRef; Code = code; }
+    public MonitorTrialPairingOffer(MonitorTrialPairingContext context, string code)
+    { PairingRef = context.PairingRef; Code = code; }
     internal string PairingRef { get; }
     internal string Code { get; }
 }
@@ -66,6 +71,37 @@ public sealed class MonitorTrialBSessionSource : IMonitorTrialEnrollmentSource,
     /// With nothing pending any client is accepted; otherwise only a MonitorComputerTrialClient
     /// that accepts the pending bootstrap returns true.
     /// </summary>
+    /// <summary>
+    /// Exchanges the verified email step for the restricted session once: the pending bootstrap goes
+    /// through the trial client, which then receives this computer's pairing and reads the session;
+    /// only a confirmed session for this computer is returned, marked as redeemed from this source's
+    /// pairing.
+    /// </summary>
+    public async Task<MonitorTrialEnrollmentAccess?> ExchangeVerifiedAsync(IMonitorTrialEnrollmentClient client,
+        MonitorTrialEnrollmentAccess original, string verificationOperation, string challenge, CancellationToken ct)
+    {
+        MonitorTrialABootstrap? a;
+        lock (gate)
+        {
+            if (closed || attempted || current is null || current != original) return null;
+            attempted = true; a = pending;
+        }
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime.Token);
+        var exchanged = a is not null && client is MonitorComputerTrialClient pendingClient
+            ? await pendingClient.ExchangePendingAsync(a, verificationOperation, challenge, linked.Token)
+            : await exchange(verificationOperation, challenge, linked.Token);
+        if (exchanged is null || client is not MonitorComputerTrialClient trial || PairingComputer is not { } pairingComputer) return null;
+        var offer = ReadPairingCode is null ? null : await ReadPairingCode(exchanged, linked.Token);
+        var pairing = await trial.ReceivePairingAsync(exchanged, offer, () => pairingComputer(), linked.Token);
+        if (pairing is null) return null;
+        var observed = await trial.ReadVerifiedSessionAsync(exchanged, pairing.PairingRef, linked.Token);
+        lock (gate)
+        {
+            return closed || linked.IsCancellationRequested || observed.State != "Confirmed" ||
+                observed.Access is not { } access || access.ComputerHash != computer()
+                ? null : access with { RedeemedFromPairingRef = initial.PairingRef };
+        }
+    }
     public bool BindPendingClient(IMonitorTrialEnrollmentClient client) =>
         pending is null || client is MonitorComputerTrialClient bootstrap
         && bootstrap.BindPending(pending);
@@ -111,4 +147,5 @@ public sealed record MonitorTrialEnrollmentAccess(string ScopeRef, string Identi
     Func<string> Credential)
 {
     internal string? RedeemedFromPairingRef { get; init; }
+    internal TrialLifecycleState Lifecycle { get; init; }
 }

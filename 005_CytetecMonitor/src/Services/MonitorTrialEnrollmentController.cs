@@ -308,7 +308,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 				sessionRequest = enrollment.Operation;
 				var opened = await client.OpenComputerSessionAsync(Credential(),
 					enrollment.Operation, context.PairingRef,
-					enrollment.Resume != "New", ct);
+					enrollment.Outcome != "New", ct);
 				Current();
 				if (opened.State != "Confirmed" || !ConfirmedComputerTrial.Reference(opened.Reference))
 				{
@@ -322,7 +322,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 				{
 					Review(); return;
 				}
-				resumed = enrollment.Resume != "New";
+				resumed = enrollment.Outcome != "New";
 			}
 			// A resumed request is only read back and never confirmed again, so its period is not
 			// restarted.
@@ -330,7 +330,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 			? await client.ReadOriginalAsync(Credential(), original, ct)
 			: await client.ConfirmInMonitorAsync(Credential(), original, true, ct);
 			Current();
-			if (observed.State != ComputerTrialClientState.Active || observed.Expectation is null)
+			if (observed.State != ComputerTrialClientState.Confirmed || observed.Expectation is null)
 			{
 				Review(); return;
 			}
@@ -422,7 +422,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 						cancel.Token), cancel.Token);
 					// A re-read that returns a different expectation than the pinned one blocks
 					// the flow instead of importing a changed license.
-					if (!Continuity() || observed.State != ComputerTrialClientState.Active
+					if (!Continuity() || observed.State != ComputerTrialClientState.Confirmed
 						|| observed.Expectation != pinned)
 					{
 						Review(); return;
@@ -495,7 +495,7 @@ public sealed class MonitorTrialEnrollmentController : INotifyPropertyChanged, I
 			}
 			var observed = await client.ReadOriginalAsync(Credential(), original, ct);
 			Current();
-			if (observed.State != ComputerTrialClientState.Active || observed.Expectation is null
+			if (observed.State != ComputerTrialClientState.Confirmed || observed.Expectation is null
 				|| (expected is not null && expected != observed.Expectation))
 			{
 				Review(); return;

@@ -178,6 +178,34 @@ public static partial class MonitorTrialApplicationBootstrap
         }
     }
     /// <summary>
+    /// Reads the startup file beside the program, at most MaximumBytes. Without one the trial stays
+    /// off; an unreadable, oversized or malformed one is a closed result, never a crash.
+    /// </summary>
+    private static MonitorTrialLaunchResult ReadSidecar(string directory, Func<byte[], MonitorTrialLaunchResult> resolve)
+    {
+        byte[] bytes;
+        try
+        {
+            using var stream = new FileStream(Path.Combine(directory, MonitorTrialStartupConfiguration.FileName), FileMode.Open, FileAccess.Read, FileShare.Read);
+            if (stream.Length > MonitorTrialStartupConfiguration.MaximumBytes) return Closed("TRIAL_STARTUP_CONFIGURATION_INVALID");
+            bytes = new byte[stream.Length];
+            stream.ReadExactly(bytes);
+        }
+        catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
+        {
+            return new("TRIAL_STARTUP_NOT_CONFIGURED", "");
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return Closed("TRIAL_STARTUP_SOURCE_UNAVAILABLE");
+        }
+        try { return resolve(bytes); }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or JsonException)
+        {
+            return Closed("TRIAL_STARTUP_CONFIGURATION_INVALID");
+        }
+    }
+    /// <summary>
     /// Every closed result shares one message stating the existing license is unchanged; only the
     /// code tells the causes apart.
     /// </summary>

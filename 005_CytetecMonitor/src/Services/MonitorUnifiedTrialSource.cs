@@ -10,7 +10,7 @@ namespace Cytetec.Monitor.Services;
 /// Every public member takes gate before touching state, so the handoff, exchange and preparation
 /// paths see one consistent pending or verified state.
 /// </summary>
-public sealed class MonitorUnifiedTrialSource : IMonitorTrialTrustedContextSource, IMonitorTrialEnrollmentSource, IMonitorPendingAccessRecoverySource, IMonitorRecoveredTrialHandoff, IMonitorTrialEnrollmentTransition, IMonitorTrialPendingClientBinding, IMonitorTrialContextChanges, IMonitorTrialPreparationSource, IDisposable
+public sealed class MonitorUnifiedTrialSource : IMonitorTrialTrustedContextSource, IMonitorTrialEnrollmentSource, IMonitorPendingAccessRecoverySource, IMonitorRecoveredTrialHandoff, IMonitorTrialEnrollmentTransition, IMonitorTrialPendingClientBinding, IMonitorTrialContextChanges, IMonitorTrialPreparationSource, IMonitorPaidSource, IDisposable
 { private readonly object gate = new(); private readonly Func<TrialDeviceIdentityV2> computer; private readonly Func<string> pairing; private readonly TimeProvider clock; private readonly MonitorTrialReferenceStore references; private readonly CancellationTokenSource lifetime = new(); private readonly string hash; private readonly string pair; private readonly DateTimeOffset created;
   private MonitorTrialBSessionSource? pending; private MonitorTrialEnrollmentAccess? pendingView; private bool ownsPending, closed, invalid, exchanging, preparing, preparationAttempted; private MonitorTrialEnrollmentAccess? verified; private string? credential, account, session; private ComputerTrialRequest? pinnedOriginal;
   public string SourceRef { get; }
@@ -107,11 +107,22 @@ public sealed class MonitorUnifiedTrialSource : IMonitorTrialTrustedContextSourc
     try{ var exchanged=await owner.ExchangeVerifiedAsync(client,live,verificationOperation,challenge,ct);
       // Live is checked again after the await because the source may have been disposed or
       // invalidated meanwhile.
-      lock(gate){ if(ct.IsCancellationRequested||!Live()||exchanged is null)return null; var raw=exchanged.Credential(); return Adopt(exchanged,raw,null,null,ReadPairingCode!=null)?verified:null; } }
+      lock(gate){ if(ct.IsCancellationRequested||!Live()||exchanged is null)return null; var raw=exchanged.Credential(); return Adopt(exchanged,raw,null,null,ReadPairingCode!=null||UseServicePairingCode)?verified:null; } }
     catch{return null;}finally{lock(gate)exchanging=false;}
   }
   public MonitorTrialLaunchResult Resolve(ReadOnlySpan<byte> configuration)
-  { var sources=new MonitorTrialLaunchSources(this,computer){Enrollment=this,PendingRecovery=this}; return MonitorTrialApplicationBootstrap.Resolve(configuration,sources,references,clock); }
+  { var sources=new MonitorTrialLaunchSources(this,computer){Enrollment=this,PendingRecovery=this,Paid=this}; return MonitorTrialApplicationBootstrap.Resolve(configuration,sources,references,clock); }
+  /// <summary>
+  /// The verified sign-in is the paid account: it may read, activate and claim only while the
+  /// service reports the trial authorized.
+  /// </summary>
+  MonitorPaidAccess? IMonitorPaidSource.ReadCurrent()
+  { lock(gate){ if(!Live()||verified is not {} v||credential is null)return null; var authorized=v.Lifecycle==TrialLifecycleState.Authorized;
+     return new(account??v.ScopeRef,v.IdentityRef,session??v.ScopeRef,v.PairingRef,hash,credential,v.ExpiresUtc,1,authorized,authorized,authorized); } }
+  public MonitorPaidConfirmationBinding? ReadConfirmation(MonitorPaidAccess access,string unitRef)=>MonitorComputerTrialClient.ReadConfirmation(ServiceOrigin,hash,access.Bearer,unitRef);
+  public async Task<MonitorPaidOriginalCycle?> ReadOriginalCycleAsync(MonitorPaidAccess access,MonitorPaidPreparation preparation,CancellationToken ct)
+  { using var licenses=new MonitorLicenseService(); using var client=MonitorComputerTrialClient.ForTrialSource(ServiceOrigin,licenses,hash,clock);
+    return await client.ReadOriginalCycleAsync(access.Bearer,preparation,ct) is {} cycle?new(access,cycle):null; }
   /// <summary>
   /// The pending source is disposed outside the lock and only if this instance took ownership of
   /// it.

@@ -243,7 +243,7 @@ public sealed class MonitorTrialReferenceStore
         }
     }
 
-    internal (string State, string? RequestRef) BeginEnrollment(Uri origin,
+    internal (string Outcome, string? Operation) BeginEnrollment(Uri origin,
         string scope, Func<bool> current)
     {
         Context(origin, scope);
