@@ -2,7 +2,7 @@ using Cytetec.Can;
 
 namespace Cytetec.Monitor.ViewModels;
 
-public sealed record VendorChoice(string Name, ICanAdapterFactory Factory)
+public sealed record VendorChoice(string Name, ICanAdapterFactory? Factory = null)
 {
     public bool IsReserved { get; init; }
     /// <summary>
