@@ -35,18 +35,18 @@ public sealed partial class MonitorComputerTrialClient
     /// </summary>
     private static bool Bounded(long units) => units is > 0 and <= 10_000;
 
-    private bool TryPayload(Response response, out JsonDocument payload)
+    /// <summary>
+    /// The payload of a verified 200 reply; an unverified one throws InvalidOperationException.
+    /// </summary>
+    private static bool TryPayload(Response response, out JsonDocument payload)
     {
         payload = null!;
-        if (response.Status != 200 || response.Bytes is null ||
-            !CytetecSigner.TryVerifyCanonicalEnvelope(response.Bytes, CytetecKeys.PublicKey, out var envelope)) return false;
-        using (envelope)
-        {
-            var root = envelope.RootElement.GetProperty("payload");
-            if (!Unique(root)) return false;
-            payload = JsonDocument.Parse(root.GetRawText(), new() { MaxDepth = 4 });
-            return true;
-        }
+        if (response.Status != 200 || response.Bytes is null) return false;
+        using var envelope = HttpTransport.ReadEnvelope(response.Bytes, true);
+        var root = envelope.RootElement.GetProperty("payload");
+        if (!Unique(root)) return false;
+        payload = JsonDocument.Parse(root.GetRawText(), new() { MaxDepth = 4 });
+        return true;
     }
 
     private static DateTimeOffset? Utc(JsonElement r, string name)

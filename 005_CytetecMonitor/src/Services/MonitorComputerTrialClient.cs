@@ -494,7 +494,6 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             : TrialEnrollmentWire.UnknownHistory(kind, originalOperation);
     }
     #region Direct Trial A/B fulfilment
-    private static bool Exact(JsonElement r, params string[] fields) => r.Exact(fields);
     private static bool Unique(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.Object => value.EnumerateObject().Select(p => p.Name).Distinct(StringComparer.Ordinal).Count() == value.EnumerateObject().Count()
@@ -714,7 +713,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
             var r = document.RootElement;
             string[] names = ["operation","status","createdUtc","expiresUtc","pairingCredential",
                 "expectedDigest","actualDigest","credentialEffect"];
-            if (!Exact(r, names) || !names.All(n => r.GetProperty(n).ValueKind == JsonValueKind.String) ||
+            if (!r.Exact(names) || !names.All(n => r.GetProperty(n).ValueKind == JsonValueKind.String) ||
                 r.GetProperty("operation").GetString() != original.Code ||
                 r.GetProperty("status").GetString() != "Pending" ||
                 r.GetProperty("credentialEffect").GetString() != "UnchangedUntilCommit" ||
@@ -751,7 +750,7 @@ public sealed partial class MonitorComputerTrialClient : IComputerTrialEnrollmen
                 "relationCredentialKindRef","promiseRef","credentialExpiresUtc","ownerRecoveryEpoch","credentialMode",
                 "ownerStatus","scopeLifecycleState","requestMode","intentConfirmation","deviceCodeScope","handoff",
                 "restoreSource","credentialVersion","convergence","credential"];
-            if (!Exact(r, names) || r.GetProperty("contractId").GetString() != "phase4a.android-pairing.redeem.v1" ||
+            if (!r.Exact(names) || r.GetProperty("contractId").GetString() != "phase4a.android-pairing.redeem.v1" ||
                 r.GetProperty("credentialMode").GetString() != "OwnerReplacement" ||
                 r.GetProperty("ownerStatus").GetString() != "pending_monitor_review" ||
                 r.GetProperty("requestMode").GetString() != "OwnerReplacement" ||
