@@ -43,11 +43,10 @@ public sealed class KeySignalCard : ObservableObject
     public void Update(SignalValue value)
     {
         if (_signal is null) return;
-        // Initial is checked before the key, so a value for any signal, or null, clears this card
-        // back to "WAITING".
-        if (value is null || value.Quality == SignalQuality.Initial) { Reset(hasDbc: true); return; }
         // Values for other signals are ignored, which lets one stream be fed to every card.
-        if (value.Key != _signal.Key) return;
+        if (value is not null && value.Key != _signal.Key) return;
+        // No value, or an Initial one for this card's signal, clears the card back to "WAITING".
+        if (value is null || value.Quality == SignalQuality.Initial) { Reset(hasDbc: true); return; }
         // Invalid data is shown without passing it to the signal row, so the row keeps its last
         // good state.
         if (value.Quality == SignalQuality.InvalidLength) { Value = "—"; Status = "INVALID DATA"; Tone = "#F87171"; return; }

@@ -176,6 +176,10 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
                 long lastProgressTicks = Stopwatch.GetTimestamp();
                 double? firstTimestamp = null;
                 double lastTimestamp = 0;
+                // The speed the schedule was laid out for, and the trace time of the last frame
+                // written, so a speed change mid-pass can rebase the schedule at that point.
+                double scheduleSpeed = Options.SpeedMultiplier;
+                double playedSeconds = 0;
                 frameIndex = 0;
 
                 // The trace is re-read (or the preloaded list re-enumerated) on each loop pass.
@@ -213,6 +217,11 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
 
                     // Dividing by the speed allows fast-forward (e.g. 2.0x) and slow-motion (e.g. 0.5x).
                     double speed = Options.SpeedMultiplier;
+                    // After UpdateSpeed the schedule restarts from the last frame written, so its
+                    // trace time maps to now at the new speed and the next gap plays at that speed.
+                    if (speed != scheduleSpeed && speed > 0)
+                        playbackStartTicks = Stopwatch.GetTimestamp() - (long)((playedSeconds / speed + accumulatedPauseSeconds) * Stopwatch.Frequency);
+                    scheduleSpeed = speed;
                     // A speed of zero or less skips pacing entirely, so frames are written as fast
                     // as the channel accepts them; UpdateSpeed clamps negatives to 0, which means
                     // "as fast as possible".
@@ -250,6 +259,7 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
                     // playback rather than dropping frames, and that time is not added to the
                     // schedule, so later frames come out late and then catch up.
                     await _frames.Writer.WriteAsync(replayFrame, token).ConfigureAwait(false);
+                    playedSeconds = relativeSeconds;
 
                     long currentTicks = Stopwatch.GetTimestamp();
                     // Progress is raised every 100 frames or at least every 100 ms, whichever
@@ -281,7 +291,9 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
             }
             while (Options.Loop && !token.IsCancellationRequested);
 
-            PublishProgress(frameIndex, frameIndex, _estimatedDuration, _estimatedDuration, false, false, true, loopIteration);
+            // Without metadata the duration is unknown, so the last pass's reported time stands.
+            double endSeconds = _estimatedDuration > 0 ? _estimatedDuration : _lastProgress.ElapsedSeconds;
+            PublishProgress(frameIndex, frameIndex, endSeconds, endSeconds, false, false, true, loopIteration);
             // After the last pass the channel stays open and idle until closed, so the reader is
             // not completed before CloseAsync or DisposeAsync.
             await Task.Delay(Timeout.Infinite, token).ConfigureAwait(false);
@@ -289,13 +301,15 @@ public sealed class AscReplayCanChannel : ICanChannel, IAsyncDisposable
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
-        catch (Exception)
+        catch (Exception error)
         {
+            // A missing or unreadable trace, or a record that fails validation, completes the
+            // reader with that error, so the session faults with it.
+            _frames.Writer.TryComplete(error);
         }
         finally
         {
-            // Completing the writer in every exit path ends ReadAllAsync for consumers; errors
-            // other than cancellation end playback the same way.
+            // Completing the writer in every exit path ends ReadAllAsync for consumers.
             _frames.Writer.TryComplete();
         }
     }

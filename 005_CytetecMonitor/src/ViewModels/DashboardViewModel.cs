@@ -824,6 +824,8 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
     {
         if (_loadedDbc is null) return;
         _dbcSubscription?.Dispose();
+        // A decoder for the previous DBC is released without being awaited, as in ClearDbc.
+        if (_signalDecoder is { } previous) _ = previous.DisposeAsync().AsTask();
         _dbcSubscription = session.Subscribe(capacity: 16_384);
         _signalDecoder = new DbcSignalDecoder(_loadedDbc, timeoutThreshold: TimeSpan.FromSeconds(2.0));
         _signalDecoder.Start(_dbcSubscription.Reader);
@@ -1521,6 +1523,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         _rateSamples.Clear();
         _readerError = null;
         _faultLogged = false;
+        _faultCleanupStarted = false;
         IsPaused = false;
         _connectedAt = System.Diagnostics.Stopwatch.GetTimestamp();
         RecordStatus = "ASC Replay (Not Recorded)";
@@ -1603,8 +1606,9 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         CancelSetupCheck();
         await _setupOperation;
         await _licenseRefresh;
-        // An activation that was cancelled by the shutdown is ignored here.
-        try { await _keygenActivation; } catch (OperationCanceledException) { } catch (InvalidOperationException) { }
+        // An activation that failed or was cancelled by the shutdown is ignored here; its caller
+        // has already reported the failure.
+        try { await _keygenActivation; } catch (Exception) { }
         await _operation;
         await DisconnectAsync();
         trialBinding?.Dispose(); await _trialStartup.DisposeAsync();

@@ -102,5 +102,27 @@ public class AscReplayTests
             Assert.Equal(4, (await Read(subscription, 4)).Count);
             Assert.False((await Until(reports, p => p.IsCompleted)).IsPaused);
         }
+
+        // 100x until the 30 s gap is scheduled, then 1x: the last 50 ms gap plays at once at 1x,
+        // not 30 s after the pass began.
+        var slowed = new AscReplayCanChannel(WriteTrace("date Wed Sep 9 12:00:00 PM 2026\n" +
+            "0.000 1 101 Rx d 1 01\n30.000 1 102 Rx d 1 02\n30.050 1 103 Rx d 1 03\n"), new AscReplayOptions(100, false, 0));
+        (session, subscription) = await Connect(slowed);
+        await using (session)
+        {
+            await Read(subscription, 1);
+            await Task.Delay(100);
+            slowed.UpdateSpeed(1);
+            Assert.Equal(new uint[] { 0x102, 0x103 }, (await Read(subscription, 2)).Select(f => f.Id));
+        }
+    }
+
+    [Fact]
+    public async Task MissingTrace_FaultsTheSessionWithTheReadError()
+    {
+        var (session, subscription) = await Connect(new AscReplayCanChannel(Path.Combine(AscTraceTests.NewFolder("replay"), "missing.asc")));
+        await using var _ = session;
+        await Assert.ThrowsAnyAsync<Exception>(() => Read(subscription, 1));
+        Assert.IsType<FileNotFoundException>(session.LastError);
     }
 }

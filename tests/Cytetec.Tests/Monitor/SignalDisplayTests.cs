@@ -34,7 +34,8 @@ public class SignalDisplayTests
         card.Update(Value(400, SignalQuality.OutOfRange));
         Assert.Equal(("OUT OF RANGE", "#F87171"), (card.Status, card.Tone));
         card.Update(Value(1, SignalQuality.Good) with { SignalName = "EngineSpeed" });
-        Assert.Equal("400", card.Value);
+        card.Update(Value(0, SignalQuality.Initial) with { SignalName = "EngineSpeed" });
+        Assert.Equal(("400", "OUT OF RANGE"), (card.Value, card.Status));
         card.Update(Value(0, SignalQuality.Initial));
         Assert.Equal(("—", "WAITING"), (card.Value, card.Status));
 
