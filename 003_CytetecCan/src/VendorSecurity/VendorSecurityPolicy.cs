@@ -24,6 +24,39 @@ public static class VendorSecurityPolicy
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern uint GetModuleFileName(IntPtr hModule, StringBuilder lpFilename, int nSize);
 
+    // WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy provider.
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint StructSize;
+        public string FilePath;
+        public IntPtr FileHandle;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint StructSize;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public uint UiChoice;
+        public uint RevocationChecks;
+        public uint UnionChoice;
+        public IntPtr File;
+        public uint StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public uint ProvFlags;
+        public uint UiContext;
+        public IntPtr SignatureSettings;
+    }
+
     /// <summary>Validates a native library target path against security hijack criteria.</summary>
     public static VendorValidationResult ValidateLibrary(string rawPath, PeArchitecture expectedArch, string expectedVendor)
     {
@@ -118,10 +151,11 @@ public static class VendorSecurityPolicy
             // hash.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                // CreateFromSignedFile throws for an unsigned file, which lands in the catch and
-                // falls through to the hash check.
+                // CreateFromSignedFile reads the embedded certificate without checking the file's
+                // bytes, so the Authenticode digest is checked first: an unsigned file, or one
+                // altered after signing, fails here and falls through to the hash check.
                 using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(resolvedPath));
-                if (IsCodeSigningChainValid(cert))
+                if (IsAuthenticodeDigestValid(resolvedPath) && IsCodeSigningChainValid(cert))
                 {
                     hasSig = true;
                     signerName = cert.Subject;
@@ -232,6 +266,31 @@ public static class VendorSecurityPolicy
         }
 
         return true;
+    }
+
+    /// <summary>Checks the file's Authenticode signature and digest alone; the chain is checked by IsCodeSigningChainValid.</summary>
+    private static bool IsAuthenticodeDigestValid(string path)
+    {
+        var file = new WinTrustFileInfo { StructSize = (uint)Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+        IntPtr filePtr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        try
+        {
+            Marshal.StructureToPtr(file, filePtr, false);
+            var data = new WinTrustData
+            {
+                StructSize = (uint)Marshal.SizeOf<WinTrustData>(),
+                UiChoice = 2,       // WTD_UI_NONE
+                UnionChoice = 1,    // WTD_CHOICE_FILE
+                File = filePtr,
+                ProvFlags = 0x200   // WTD_HASH_ONLY_FLAG
+            };
+            return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(filePtr);
+            Marshal.FreeHGlobal(filePtr);
+        }
     }
 
     private static bool IsCodeSigningChainValid(X509Certificate2 certificate)
