@@ -21,13 +21,13 @@ public sealed class CandleLightAdapterFactory : ICanAdapterFactory
                     "No WinUSB gs_usb device found. Connect a CANable with CandleLight firmware and bind interface 0 to WinUSB.")]
                 : devices.Select((device, index) => new CanDeviceDescriptor(
                     VendorId,
-                    $"GSUSB_{index}",
+                    EnumerationDeviceIdPrefix + device.DevicePath,
                     $"Cytetec_CH{index}",
                     1,
                     true,
                     $"Cytetec Channel available.")).ToArray();
-            // Stored in the same order the descriptors were numbered, so GSUSB_n maps to
-            // devices[n].
+            // Each descriptor names its device by interface path, so it finds that device in
+            // any later enumeration.
             CandleLightDeviceRegistry.Update(devices);
             return Task.FromResult(descriptors);
         }
@@ -54,11 +54,10 @@ public sealed class CandleLightAdapterFactory : ICanAdapterFactory
         {
             throw new ArgumentException("Select one enumerated CandleLight channel.");
         }
-        // DeviceId is "GSUSB_{index}", so stripping the prefix gives a position in the list from
-        // the most recent enumeration. A descriptor kept from an older enumeration is resolved
-        // against the current list.
-        var index = int.Parse(device.DeviceId[EnumerationDeviceIdPrefix.Length..]);
-        var info = CandleLightDeviceRegistry.Get(index);
+        // DeviceId is "GSUSB_{interface path}". A descriptor whose device is absent from the
+        // most recent enumeration is refused rather than opening another adapter.
+        var info = CandleLightDeviceRegistry.Get(device.DeviceId[EnumerationDeviceIdPrefix.Length..])
+            ?? throw new InvalidOperationException("This CandleLight adapter is no longer connected. Refresh devices and select it again.");
         return new CandleLightChannel(device, info);
     }
 }

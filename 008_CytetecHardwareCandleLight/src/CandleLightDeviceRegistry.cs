@@ -15,11 +15,11 @@ internal static class CandleLightDeviceRegistry
         }
     }
 
-    internal static CandleLightDeviceInfo Get(int index)
+    internal static CandleLightDeviceInfo? Get(string devicePath)
     {
         lock (Gate)
         {
-            return _devices[index];
+            return _devices.FirstOrDefault(d => string.Equals(d.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -13,6 +13,8 @@ public class CandleLightAdapterFactoryTests
         Assert.Equal(("CANDLELIGHT", "ENUMERATION_ERROR", false), (device.VendorId, device.DeviceId, device.IsAvailable));
         Assert.StartsWith("CandleLight enumeration failed:", device.Status);
         Assert.Throws<InvalidOperationException>(() => factory.CreateChannel(device));
+        // A channel descriptor kept from before this failed enumeration names no present adapter.
+        Assert.Throws<InvalidOperationException>(() => factory.CreateChannel(device with { DeviceId = "GSUSB_0", ChannelCount = 1, IsAvailable = true }));
     }
 
     [Fact]
