@@ -10,8 +10,11 @@ internal sealed class VectorChannel(CanDeviceDescriptor device, int channelIndex
     /// The receive loop is the only writer and uses TryWrite, so a full buffer ends the channel
     /// with an overflow error.
     /// </summary>
-    private readonly Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(
-        new BoundedChannelOptions(4096) { SingleReader = false, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait });
+    private Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(FrameOptions);
+    private static readonly BoundedChannelOptions FrameOptions =
+        new(4096) { SingleReader = false, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait };
+    /// <summary>Set when the receive loop completed the frame channel with its error.</summary>
+    private bool _framesFaulted;
 
     private VectorPortSession? _session;
     private CancellationTokenSource? _receiveCancellation;
@@ -33,6 +36,8 @@ internal sealed class VectorChannel(CanDeviceDescriptor device, int channelIndex
         _session = VectorPortSession.Open(VectorRuntime.Shared, channelMask, configuration.Bitrate, configuration.ListenOnly, cancellationToken);
         _listenOnly = configuration.ListenOnly;
         IsOpen = true;
+        // A loop that failed completed the frame channel, so the reopened channel starts a new one.
+        if (_framesFaulted) { _frames = Channel.CreateBounded<CanFrame>(FrameOptions); _framesFaulted = false; }
         _receiveCancellation = new CancellationTokenSource();
         _receiveTask = Task.Run(() => ReceiveLoop(_receiveCancellation.Token), CancellationToken.None);
         return Task.CompletedTask;
@@ -96,7 +101,7 @@ internal sealed class VectorChannel(CanDeviceDescriptor device, int channelIndex
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
-        catch (Exception ex) { _frames.Writer.TryComplete(ex); }
+        catch (Exception ex) { _framesFaulted = true; _frames.Writer.TryComplete(ex); }
     }
 
     /// <summary>Reads one event; frame stays null for events that are not CAN data messages.</summary>

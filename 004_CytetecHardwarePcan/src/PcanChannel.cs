@@ -9,13 +9,15 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
     /// The receive loop is the only writer; Wait mode has no effect there because the loop uses
     /// TryWrite, which fails on a full buffer and ends the channel with an overflow error.
     /// </summary>
-    private readonly Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(
-        new BoundedChannelOptions(4096)
-        {
-            SingleReader = false,
-            SingleWriter = true,
-            FullMode = BoundedChannelFullMode.Wait
-        });
+    private Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(FrameOptions);
+    private static readonly BoundedChannelOptions FrameOptions = new(4096)
+    {
+        SingleReader = false,
+        SingleWriter = true,
+        FullMode = BoundedChannelFullMode.Wait
+    };
+    /// <summary>Set when the receive loop completed the frame channel with its error.</summary>
+    private bool _framesFaulted;
 
     private CancellationTokenSource? _receiveCancellation;
     private Task? _receiveTask;
@@ -36,10 +38,6 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
     public Task OpenAsync(CanChannelConfiguration configuration, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // Stored before the checks below, so a failed open still changes the listen-only flag that
-        // SendAsync reads.
-        _listenOnly = configuration.ListenOnly;
-
         if (configuration.Protocol != CanProtocol.ClassicalCan)
             throw new NotSupportedException("The first PCAN adapter milestone supports Classical CAN. CAN FD will use CAN_InitializeFD in a later adapter revision.");
 
@@ -64,7 +62,11 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
         }
 
         IsOpen = true;
+        // Stored only once the open has succeeded, so a failed open leaves the flag SendAsync reads.
+        _listenOnly = configuration.ListenOnly;
         _deviceLost = false;
+        // A loop that failed completed the frame channel, so the reopened channel starts a new one.
+        if (_framesFaulted) { _frames = Channel.CreateBounded<CanFrame>(FrameOptions); _framesFaulted = false; }
         _receiveCancellation = new CancellationTokenSource();
         // CancellationToken.None keeps Task.Run from skipping the loop; shutdown goes only through
         // _receiveCancellation.
@@ -225,7 +227,7 @@ internal sealed class PcanChannel(CanDeviceDescriptor device, int channelIndex) 
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
-        catch (Exception ex) { _frames.Writer.TryComplete(ex); }
+        catch (Exception ex) { _framesFaulted = true; _frames.Writer.TryComplete(ex); }
     }
 
     public async ValueTask DisposeAsync()

@@ -20,8 +20,9 @@ internal sealed class CandleLightChannel(CanDeviceDescriptor device, CandleLight
     private static readonly string ReadMode =
         Environment.GetEnvironmentVariable("CYTETEC_CANDLELIGHT_READ_MODE") == "Sync" ? "Sync" : "Overlapped";
 
-    private readonly Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(
-        new BoundedChannelOptions(4096) { SingleReader = false, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait });
+    private Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(FrameOptions);
+    private static readonly BoundedChannelOptions FrameOptions =
+        new(4096) { SingleReader = false, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait };
     private readonly HardwareTimestampTracker _tracker = new();
     private CandleLightUsbDevice? _device;
     private CandleLightTelemetrySession? _telemetry;
@@ -69,6 +70,8 @@ internal sealed class CandleLightChannel(CanDeviceDescriptor device, CandleLight
 
         _device = usb;
         _listenOnly = configuration.ListenOnly;
+        // A loop that failed completed the frame channel, so the reopened channel starts a new one.
+        if (_readFailed) _frames = Channel.CreateBounded<CanFrame>(FrameOptions);
         _readFailed = false;
         _tracker.Reset();
         _stop = new CancellationTokenSource();

@@ -86,8 +86,11 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
     /// The receive loop is the only writer. TryWrite does not wait, so when 4096 frames are unread
     /// the loop throws CanBufferOverflowException and the reader completes with it.
     /// </summary>
-    private readonly System.Threading.Channels.Channel<CanFrame> _frames = System.Threading.Channels.Channel.CreateBounded<CanFrame>(
-        new System.Threading.Channels.BoundedChannelOptions(4096) { SingleReader = false, SingleWriter = true, FullMode = System.Threading.Channels.BoundedChannelFullMode.Wait });
+    private System.Threading.Channels.Channel<CanFrame> _frames = System.Threading.Channels.Channel.CreateBounded<CanFrame>(FrameOptions);
+    private static readonly System.Threading.Channels.BoundedChannelOptions FrameOptions =
+        new(4096) { SingleReader = false, SingleWriter = true, FullMode = System.Threading.Channels.BoundedChannelFullMode.Wait };
+    /// <summary>Set when the receive loop completed the frame channel with its error.</summary>
+    private bool _framesFaulted;
     private CancellationTokenSource? _receiveCancellation;
     private Task? _receiveTask;
     private nint _deviceHandle;
@@ -146,6 +149,9 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
             // loop, so the two counts must change together.
             _receiveBufferPtr = Marshal.AllocHGlobal(256 * Marshal.SizeOf<ZlgNative.ReceiveData>());
             IsOpen = true;
+            // A loop that failed completed the frame channel, so the reopened channel starts a new
+            // one.
+            if (_framesFaulted) { _frames = System.Threading.Channels.Channel.CreateBounded<CanFrame>(FrameOptions); _framesFaulted = false; }
             _receiveCancellation = new CancellationTokenSource();
             // Passing None means the loop always starts. It stops only through
             // _receiveCancellation.
@@ -230,7 +236,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
         _receiveCancellation = null;
         _receiveTask = null;
         // The frame channel is not completed here, so readers keep waiting after close. Only
-        // DisposeAsync completes it.
+        // DisposeAsync, or a failed receive loop, completes it.
         ReleaseNativeHandles();
     }
 
@@ -317,6 +323,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
         {
             // Any other failure, including disconnect or overflow, completes the frame reader with
             // that exception, so consumers of ReadAllAsync see it. The loop then ends.
+            _framesFaulted = true;
             _frames.Writer.TryComplete(exception);
         }
     }

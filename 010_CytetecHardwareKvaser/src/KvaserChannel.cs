@@ -6,8 +6,11 @@ namespace Cytetec.Hardware.Kvaser;
 internal sealed class KvaserChannel(CanDeviceDescriptor device, int channelIndex) : ICanChannel, IAsyncDisposable
 {
     /// <summary>The receive loop is the only writer; TryWrite on a full buffer ends the channel with an overflow error.</summary>
-    private readonly Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(
-        new BoundedChannelOptions(4096) { SingleReader = false, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait });
+    private Channel<CanFrame> _frames = Channel.CreateBounded<CanFrame>(FrameOptions);
+    private static readonly BoundedChannelOptions FrameOptions =
+        new(4096) { SingleReader = false, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait };
+    /// <summary>Set when the receive loop completed the frame channel with its error.</summary>
+    private bool _framesFaulted;
 
     private CancellationTokenSource? _receiveCancellation;
     private Task? _receiveTask;
@@ -23,7 +26,6 @@ internal sealed class KvaserChannel(CanDeviceDescriptor device, int channelIndex
     public Task OpenAsync(CanChannelConfiguration configuration, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        _listenOnly = configuration.ListenOnly;
         if (configuration.Protocol != CanProtocol.ClassicalCan)
             throw new NotSupportedException("The Kvaser adapter supports Classical CAN only.");
         if (IsOpen)
@@ -47,6 +49,9 @@ internal sealed class KvaserChannel(CanDeviceDescriptor device, int channelIndex
 
         _handle = handle;
         IsOpen = true;
+        _listenOnly = configuration.ListenOnly;
+        // A loop that failed completed the frame channel, so the reopened channel starts a new one.
+        if (_framesFaulted) { _frames = Channel.CreateBounded<CanFrame>(FrameOptions); _framesFaulted = false; }
         _receiveCancellation = new CancellationTokenSource();
         _receiveTask = Task.Run(() => ReceiveLoop(_receiveCancellation.Token), CancellationToken.None);
         return Task.CompletedTask;
@@ -123,7 +128,7 @@ internal sealed class KvaserChannel(CanDeviceDescriptor device, int channelIndex
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
-        catch (Exception ex) { _frames.Writer.TryComplete(ex); }
+        catch (Exception ex) { _framesFaulted = true; _frames.Writer.TryComplete(ex); }
     }
 
     public async ValueTask DisposeAsync()
