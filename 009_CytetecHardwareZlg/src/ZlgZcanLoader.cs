@@ -480,7 +480,7 @@ internal static class ZlgNative
 internal static class ZlgZcanDiscovery
 {
     private static readonly object SyncLock = new();
-    private static bool _initialized;
+    private static volatile bool _initialized;
     private static bool _isAvailable;
     private static IntPtr _loadedHandle;
     private static VendorValidationResult _validationResult;
@@ -503,14 +503,15 @@ internal static class ZlgZcanDiscovery
 
     private static void EnsureInitialized()
     {
-        // Double-checked initialization: the flag is set before probing, so a failed probe is
-        // never retried and later reads keep the first outcome and FailureReason.
+        // Double-checked initialization: the flag is set once probing has finished, even when it
+        // throws, so a caller never reads the outcome early, a failed probe is never retried, and
+        // later reads keep the first outcome and FailureReason.
         if (_initialized) return;
         lock (SyncLock)
         {
             if (_initialized) return;
-            _initialized = true;
-            TryResolveAndHook();
+            try { TryResolveAndHook(); }
+            finally { _initialized = true; }
         }
     }
 
