@@ -212,8 +212,9 @@ public sealed class DbcSignalDecoder : IAsyncDisposable
                         if (now - val.LastUpdatedUtc > _timeoutThreshold)
                         {
                             // The timestamp is kept, so age since the last real update stays
-                            // visible after Timeout is set.
-                            _currentSignals[kvp.Key] = val with { Quality = SignalQuality.Timeout };
+                            // visible after Timeout is set. A value decoded since it was read is
+                            // left as it is.
+                            _currentSignals.TryUpdate(kvp.Key, val with { Quality = SignalQuality.Timeout }, val);
                         }
                     }
                 }
