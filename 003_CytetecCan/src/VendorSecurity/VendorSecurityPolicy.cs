@@ -151,9 +151,10 @@ public static class VendorSecurityPolicy
             // hash.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                // CreateFromSignedFile reads the embedded certificate without checking the file's
-                // bytes, so the Authenticode digest is checked first: an unsigned file, or one
-                // altered after signing, fails here and falls through to the hash check.
+                // CreateFromSignedFile throws for an unsigned file, and it reads the embedded
+                // certificate without checking the file's bytes, so the certificate counts only
+                // once the Authenticode digest is confirmed. Either failure falls through to the
+                // hash check.
                 using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(resolvedPath));
                 if (IsAuthenticodeDigestValid(resolvedPath) && IsCodeSigningChainValid(cert))
                 {
