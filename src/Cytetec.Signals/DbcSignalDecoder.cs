@@ -160,8 +160,7 @@ public sealed class DbcSignalDecoder : IAsyncDisposable
     public SignalSnapshot GetSnapshot()
     {
         // 浅いコピーを作って返す（SignalValueはイミュータブルなrecordなので安全にスナップショット化できる）
-        var copy = new Dictionary<SignalKey, SignalValue>(_currentSignals);
-        return new SignalSnapshot(copy, DateTime.UtcNow);
+        return new SignalSnapshot(new Dictionary<SignalKey, SignalValue>(_currentSignals), DateTime.UtcNow);
     }
 
     private void UpdateSignalQuality(SignalKey key, SignalQuality quality, DateTime time)
