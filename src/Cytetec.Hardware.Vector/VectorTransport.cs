@@ -162,10 +162,10 @@ internal sealed class VectorControlApi : IVectorControlApi
     public int OpenDriver() => VectorNative.xlOpenDriver();
     public int CloseDriver() => VectorNative.xlCloseDriver();
     public int GetDriverConfig(ref VectorNative.XLdriverConfig config) => VectorNative.xlGetDriverConfig(ref config);
-    public int OpenPort(ref int handle, ulong mask, ref ulong permission) => VectorNative.xlOpenPort(ref handle, "CytetecApp", mask, ref permission, 4096u, 3u, 1u);
+    public int OpenPort(ref int handle, ulong mask, ref ulong permission) => VectorNative.xlOpenPort(ref handle, "CytetecApp", mask, ref permission, 4096u, VectorNative.XL_INTERFACE_VERSION, VectorNative.XL_BUS_TYPE_CAN);
     public int SetBitrate(int handle, ulong mask, uint bitrate) => VectorNative.xlCanSetChannelBitrate(handle, mask, bitrate);
     public int SetOutput(int handle, ulong mask, byte mode) => VectorNative.xlCanSetChannelOutput(handle, mask, mode);
-    public int Activate(int handle, ulong mask) => VectorNative.xlActivateChannel(handle, mask, 1u, 0u);
+    public int Activate(int handle, ulong mask) => VectorNative.xlActivateChannel(handle, mask, VectorNative.XL_BUS_TYPE_CAN, 0u);
     public int Deactivate(int handle, ulong mask) => VectorNative.xlDeactivateChannel(handle, mask);
     public int ClosePort(int handle) => VectorNative.xlClosePort(handle);
     public int Reset(int handle, ulong mask) => throw new NotSupportedException("Vector channel reset is not implemented. Disconnect and reconnect explicitly; Monitor will not substitute a different native operation.");
@@ -256,7 +256,7 @@ internal sealed class VectorPortSession : IDisposable
             VectorRuntime.EnsureSuccess(runtime.Api.SetBitrate(handle, mask, bitrate), "xlCanSetChannelBitrate");
             token.ThrowIfCancellationRequested();
             // Output mode 0 is listen-only and 1 is normal, matching the listenOnly flag.
-            VectorRuntime.EnsureSuccess(runtime.Api.SetOutput(handle, mask, (byte)(listenOnly ? 0 : 1)), "xlCanSetChannelOutput");
+            VectorRuntime.EnsureSuccess(runtime.Api.SetOutput(handle, mask, listenOnly ? VectorNative.XL_OUTPUT_MODE_SILENT : VectorNative.XL_OUTPUT_MODE_NORMAL), "xlCanSetChannelOutput");
             token.ThrowIfCancellationRequested();
             VectorRuntime.EnsureSuccess(runtime.Api.Activate(handle, mask), "xlActivateChannel");
             // Marked active only after activation succeeds, so Dispose deactivates only a channel
