@@ -45,10 +45,10 @@ public sealed class HeaderBrandMark : FrameworkElement
             var signature = Brush(227, 232, 237);
             var wordAccent = Brush(128, 191, 215);
 
-            var inner = Geometry.Parse(Diamond);
-            var outer = inner.Clone();
+            var diamond = Geometry.Parse(Diamond);
+            var innerRing = diamond.Clone();
             // Inner ring: the diamond scaled about its centre (672,472).
-            outer.Transform = new ScaleTransform(0.88, 0.88, 672, 472);
+            innerRing.Transform = new ScaleTransform(0.88, 0.88, 672, 472);
             var wave = Geometry.Parse(Wave);
             var highlight = wave.Clone();
             // Mirror copy of the wave, reflected vertically about y = 469.5.
@@ -59,11 +59,11 @@ public sealed class HeaderBrandMark : FrameworkElement
             dc.PushTransform(new TranslateTransform(36, 36));
             dc.PushTransform(new ScaleTransform(BadgeScale, BadgeScale));
             dc.PushTransform(new TranslateTransform(-672, -472));
-            dc.DrawGeometry(badge, null, inner);
+            dc.DrawGeometry(badge, null, diamond);
             // The pen widths are in path units, so after BadgeScale they become about 1.75 and
             // 1.05 pixels.
-            dc.DrawGeometry(null, new Pen(strong, 22.183823529411764), inner);
-            dc.DrawGeometry(null, new Pen(accent, 13.310294117647059), outer);
+            dc.DrawGeometry(null, new Pen(strong, 22.183823529411764), diamond);
+            dc.DrawGeometry(null, new Pen(accent, 13.310294117647059), innerRing);
             dc.DrawGeometry(signature, null, wave);
             dc.DrawGeometry(signature, null, highlight);
             // One Pop per PushTransform; the wordmark must start from an untransformed context.
