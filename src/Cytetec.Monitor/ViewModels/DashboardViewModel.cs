@@ -1315,8 +1315,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
         {
             if (Set(ref _selectedReplaySpeed, value))
             {
-                double mult = ParseSpeedMultiplier(value);
-                _replayChannel?.UpdateSpeed(mult);
+                _replayChannel?.UpdateSpeed(ParseSpeedMultiplier(value));
                 Raise(nameof(ModeLabel));
             }
         }
@@ -1466,8 +1465,7 @@ public sealed class DashboardViewModel : ObservableObject, IAsyncDisposable
             Directory.CreateDirectory(appDir);
             string demoPath = Path.Combine(appDir, "DemoVehicleTrace.asc");
 
-            string ascContent = DemoVehicleDbc.GenerateDemoAscContent(180);
-            File.WriteAllText(demoPath, ascContent);
+            File.WriteAllText(demoPath, DemoVehicleDbc.GenerateDemoAscContent(180));
 
             LoadDemoDbc();
             Begin(() => LoadAscFileAsync(demoPath, _lifetime.Token));
