@@ -29,7 +29,7 @@ internal sealed class CandleLightUsbDevice : IDisposable
     internal void ControlOut(byte request, ushort index, byte[] data)
     {
         var setupPacket = new CandleLightNative.WinUsbSetupPacket(
-            requestType: (byte)(CandleLightProtocol.BmRequestOutVendorInterface),
+            requestType: CandleLightProtocol.BmRequestOutVendorInterface,
             request: request,
             value: 0,
             index: index,
@@ -48,7 +48,7 @@ internal sealed class CandleLightUsbDevice : IDisposable
     {
         byte[] buffer = new byte[length];
         var setupPacket = new CandleLightNative.WinUsbSetupPacket(
-            requestType: (byte)(CandleLightProtocol.BmRequestInVendorInterface),
+            requestType: CandleLightProtocol.BmRequestInVendorInterface,
             request: request,
             value: 0,
             index: index,
