@@ -105,8 +105,8 @@ internal static class CandleLightNative
             // considered.
             if (!WinUsb_QueryInterfaceSettings(handle, 0, out UsbInterfaceDescriptor interfaceDescriptor))
                 throw LastIoException("Unable to read CandleLight USB interface settings");
-            byte output = 0, input = 0;
-            ushort outputPacketSize = 0;
+            byte bulkIn = 0, bulkOut = 0;
+            ushort bulkInPacketSize = 0;
             for (byte i = 0; i < interfaceDescriptor.NumEndpoints; i++)
             {
                 // Pipes that cannot be queried are skipped rather than failing the open. Only bulk
@@ -115,12 +115,12 @@ internal static class CandleLightNative
                 if (pipe.PipeType != UsbdPipeTypeBulk) continue;
                 // Bit 7 of the pipe ID gives the endpoint direction. If several bulk pipes share a
                 // direction, the last one found wins.
-                if ((pipe.PipeId & 0x80) != 0) { output = pipe.PipeId; outputPacketSize = pipe.MaximumPacketSize; }
-                else input = pipe.PipeId;
+                if ((pipe.PipeId & 0x80) != 0) { bulkIn = pipe.PipeId; bulkInPacketSize = pipe.MaximumPacketSize; }
+                else bulkOut = pipe.PipeId;
             }
             // A pipe ID of 0 means "not found", since no bulk pipe ID is expected to be 0.
-            if (output == 0 || input == 0) throw new IOException("CandleLight bulk USB endpoints were not found.");
-            return new CandleLightUsbDevice(file, handle, output, input, outputPacketSize);
+            if (bulkIn == 0 || bulkOut == 0) throw new IOException("CandleLight bulk USB endpoints were not found.");
+            return new CandleLightUsbDevice(file, handle, bulkIn, bulkOut, bulkInPacketSize);
         }
         catch
         {
