@@ -106,7 +106,7 @@ internal sealed class CandleLightTelemetrySession : IAsyncDisposable
             sequence, slotId, submitTicks, completeTicks, lengthTransferred, frameCount, hwTimestampUs, hwTimestampUs,
             completionStatus, win32Error, residualBytes, processedTicks,
             rawCanId, rawDlc, rawHardwareTimestampUs, rawFlags,
-            isOverflow ?? (rawFlags.HasValue ? (rawFlags.Value & 0x01) != 0 : null),
+            isOverflow ?? (rawFlags.HasValue ? (rawFlags.Value & CandleLightProtocol.FlagOverflow) != 0 : null),
             publishTicks, backlogCount, interReadTicks, rawErrorData,
             usbInOverflow, canRxFail, legacyRxOverflow, errorFrameCount)))
         {
