@@ -77,16 +77,14 @@ internal sealed class CandleLightTelemetrySession : IAsyncDisposable
         // Histogram key is the byte count of the read, including 0 for empty transfers.
         _lengthHistogram.AddOrUpdate(lengthTransferred, 1, (_, count) => count + 1);
 
-        long readDuration = completeTicks - submitTicks;
-        UpdateMax(ref _maxReadDurationTicks, readDuration);
+        UpdateMax(ref _maxReadDurationTicks, completeTicks - submitTicks);
 
         // The first read has no predecessor (stored value 0), so it sets the baseline without
         // producing an interval.
         long previousComplete = Interlocked.Exchange(ref _lastCompleteTicks, completeTicks);
         if (previousComplete > 0)
         {
-            long interval = completeTicks - previousComplete;
-            UpdateMax(ref _maxIntervalTicks, interval);
+            UpdateMax(ref _maxIntervalTicks, completeTicks - previousComplete);
         }
 
         if (hwTimestampUs.HasValue)
@@ -97,8 +95,7 @@ internal sealed class CandleLightTelemetrySession : IAsyncDisposable
             // is skipped so the gap never goes negative; the new value still becomes the baseline.
             if (previousHw > 0 && hwTimestamp >= previousHw)
             {
-                long hwGap = (long)(hwTimestamp - previousHw);
-                UpdateMax(ref _maxHwGapUs, hwGap);
+                UpdateMax(ref _maxHwGapUs, (long)(hwTimestamp - previousHw));
             }
         }
 
