@@ -39,14 +39,14 @@ public sealed class ZlgAdapterFactory : ICanAdapterFactory
                     if (device == ZlgNative.InvalidHandle) continue;
                     try
                     {
-                        (uint info_status, int actual_channels, string serial_number) = ZlgNative.ReadDeviceInfo(device);
+                        (uint infoStatus, int actualChannels, string deviceName) = ZlgNative.ReadDeviceInfo(device);
                         // A status of 1 means the device info was read. Otherwise, or with zero
                         // channels, the catalog's channel count is used.
-                        int channels = info_status == 1 && actual_channels > 0 ? actual_channels : model.ChannelCount;
-                        string serial = string.IsNullOrWhiteSpace(serial_number) ? model.DisplayName : serial_number;
+                        int channels = infoStatus == 1 && actualChannels > 0 ? actualChannels : model.ChannelCount;
+                        string name = string.IsNullOrWhiteSpace(deviceName) ? model.DisplayName : deviceName;
                         for (int channel = 0; channel < channels; channel++)
                             descriptors.Add(new CanDeviceDescriptor(VendorId, ZlgDeviceCatalog.FormatDeviceId(model.DeviceType, deviceIndex, channel),
-                                $"{serial} #{deviceIndex} CH{channel}", 1, true,
+                                $"{name} #{deviceIndex} CH{channel}", 1, true,
                                 model.UsesCanFdController
                                     ? "ZCAN CAN FD controller; currently operated with Classical CAN frames."
                                     : "ZCAN Classical CAN controller."));
