@@ -32,7 +32,7 @@ public sealed class ZlgAdapterFactory : ICanAdapterFactory
             {
                 // Each model is probed at device indices 0 to 3. Every opened device is closed
                 // again in finally, so enumeration never keeps hardware open.
-                for (uint deviceIndex = 0; deviceIndex < 4; deviceIndex++)
+                for (uint deviceIndex = 0; deviceIndex < ZlgDeviceCatalog.MaximumProbedDeviceCount; deviceIndex++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     nint device = ZlgNative.OpenDevice(model.DeviceType, deviceIndex, 0);
@@ -42,7 +42,7 @@ public sealed class ZlgAdapterFactory : ICanAdapterFactory
                         (uint infoStatus, int actualChannels, string deviceName) = ZlgNative.ReadDeviceInfo(device);
                         // A status of 1 means the device info was read. Otherwise, or with zero
                         // channels, the catalog's channel count is used.
-                        int channels = infoStatus == 1 && actualChannels > 0 ? actualChannels : model.ChannelCount;
+                        int channels = infoStatus == ZlgNative.StatusOk && actualChannels > 0 ? actualChannels : model.ChannelCount;
                         string name = string.IsNullOrWhiteSpace(deviceName) ? model.DisplayName : deviceName;
                         for (int channel = 0; channel < channels; channel++)
                             descriptors.Add(new CanDeviceDescriptor(VendorId, ZlgDeviceCatalog.FormatDeviceId(model.DeviceType, deviceIndex, channel),
@@ -134,7 +134,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
             string baudPath = _model.UsesCanFdController
                 ? $"{_address.ChannelIndex}/canfd_abit_baud_rate"
                 : $"{_address.ChannelIndex}/baud_rate";
-            if (ZlgNative.SetAsciiValue(_deviceHandle, baudPath, configuration.Bitrate.ToString(CultureInfo.InvariantCulture)) != 1)
+            if (ZlgNative.SetAsciiValue(_deviceHandle, baudPath, configuration.Bitrate.ToString(CultureInfo.InvariantCulture)) != ZlgNative.StatusOk)
                 throw new IOException($"ZCAN rejected bitrate {_address.ChannelIndex}/{configuration.Bitrate}.");
             var initConfig = _model.UsesCanFdController
                 ? ZlgNative.ChannelInitConfig.CreateCanFdController(configuration.ListenOnly)
@@ -144,7 +144,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
                 throw new IOException($"ZCAN InitCAN failed for {_model.DisplayName} CH{_address.ChannelIndex}.");
             ZlgNative.ClearBuffer(_channelHandle);
             uint status = ZlgNative.StartCan(_channelHandle);
-            if (status != 1) throw new IOException($"ZCAN StartCAN failed with status 0x{status:X8}.");
+            if (status != ZlgNative.StatusOk) throw new IOException($"ZCAN StartCAN failed with status 0x{status:X8}.");
             // The buffer holds 256 ReceiveData entries, matching the 256 passed to Receive in the
             // loop, so the two counts must change together.
             _receiveBufferPtr = Marshal.AllocHGlobal(256 * Marshal.SizeOf<ZlgNative.ReceiveData>());
@@ -186,7 +186,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
         var transmit = new ZlgNative.TransmitData
         {
             Frame = ZlgNative.CanFrame.From(frame),
-            TransmitType = 0
+            TransmitType = ZlgNative.TransmitNormal
         };
         uint accepted = ZlgNative.Transmit(_channelHandle, ref transmit, 1);
         if (accepted != 1)
@@ -206,9 +206,9 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
         // Resetting a closed channel does nothing.
         if (!IsOpen || _channelHandle == ZlgNative.InvalidHandle) return Task.CompletedTask;
         uint status = ZlgNative.ResetCan(_channelHandle);
-        if (status != 1) throw new IOException($"ZCAN reset failed with status 0x{status:X8}.");
+        if (status != ZlgNative.StatusOk) throw new IOException($"ZCAN reset failed with status 0x{status:X8}.");
         status = ZlgNative.StartCan(_channelHandle);
-        if (status != 1) throw new IOException($"ZCAN restart after reset failed with status 0x{status:X8}.");
+        if (status != ZlgNative.StatusOk) throw new IOException($"ZCAN restart after reset failed with status 0x{status:X8}.");
         return Task.CompletedTask;
     }
 
@@ -292,9 +292,9 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
                     int length = Math.Min(raw.DataLengthCode & 0x0F, 8);
                     // Bit 31 marks an extended ID and bit 30 a remote frame. For example, CanId
                     // 0x80000123 gives extended ID 0x123.
-                    bool extended = (raw.CanId & 0x80000000u) != 0;
-                    bool remote = (raw.CanId & 0x40000000u) != 0;
-                    uint id = raw.CanId & (extended ? 0x1FFFFFFFu : 0x7FFu);
+                    bool extended = (raw.CanId & ZlgNative.ExtendedFrameFlag) != 0;
+                    bool remote = (raw.CanId & ZlgNative.RemoteFrameFlag) != 0;
+                    uint id = raw.CanId & (extended ? ZlgNative.ExtendedIdMask : ZlgNative.StandardIdMask);
                     // The sequence starts at 1 and is never reset, so it keeps rising across
                     // reopen.
                     long sequence = Interlocked.Increment(ref _sequence);
@@ -331,7 +331,7 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
     private string ReadErrorSuffix()
     {
         if (_channelHandle == ZlgNative.InvalidHandle) return string.Empty;
-        return ZlgNative.ReadChannelErrorInfo(_channelHandle, out var error) == 1
+        return ZlgNative.ReadChannelErrorInfo(_channelHandle, out var error) == ZlgNative.StatusOk
             ? $"; channel error 0x{error.ErrorCode:X8}"
             : string.Empty;
     }
