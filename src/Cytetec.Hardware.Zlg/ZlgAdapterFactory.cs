@@ -60,7 +60,7 @@ public sealed class ZlgAdapterFactory : ICanAdapterFactory
         // text instead.
         if (descriptors.Count == 0)
             descriptors.Add(new CanDeviceDescriptor(VendorId, "NO_DEVICE", DisplayName + " (No Device Connected)", 0, false,
-                !sdkAvailable && ZlgNative.IsPresentUsbDevice("USB\\VID_3068&PID_0009")
+                !sdkAvailable && ZlgNative.IsPresentUsbDevice(ZlgDeviceCatalog.UsbCanFd200UHardwareIdPrefix)
                     ? "USBCANFD-200U USB detected, but the x64 ZCAN runtime is unavailable. " + ZlgZcanDiscovery.FailureReason
                     : "No supported ZLG hardware channel could be opened. Check USB connection, official driver, x64 plugin dependencies (USBCAN-II may require VC++ 2008 x64 MFC and VC++ 2013 x64), SDK path and whether another application owns the device."));
         return Task.FromResult<IReadOnlyList<CanDeviceDescriptor>>(descriptors);
@@ -270,8 +270,8 @@ internal sealed class ZlgChannel : ICanChannel, IAsyncDisposable
                         // device absent. A failed lookup is ignored.
                         if (ZlgNative.TryGetUsbDevicePresence(
                                 _address.DeviceType == 4u
-                                    ? "USB\\VID_0471&PID_1200"
-                                    : "USB\\VID_3068&PID_0009",
+                                    ? ZlgDeviceCatalog.UsbCan2HardwareIdPrefix
+                                    : ZlgDeviceCatalog.UsbCanFd200UHardwareIdPrefix,
                                 out bool present) && !present)
                         {
                             throw new IOException(_model.DisplayName + " USB device was disconnected.");
