@@ -9,6 +9,11 @@ using Cytetec.Licensing;
 
 namespace Cytetec.Monitor.Services;
 
+/// <summary>
+/// Outcome of locating or saving a trial reference.
+/// </summary>
+public enum TrialReferenceState { Missing, Found, Saved, Conflict, Blocked }
+
 public sealed record TrialReferenceRead(
     TrialReferenceState State,
     ComputerTrialRequest? Original = null);

@@ -74,3 +74,11 @@ public sealed class VendorSetupService : IVendorSetupService
     [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_DevNode_Status")]
     private static extern uint CmGetDevNodeStatus(out uint status, out uint problem, uint node, uint flags);
 }
+
+public interface IVendorSetupService
+{
+    /// <summary>
+    /// Runs vendor setup checks with the given adapter factory; the token can cancel them.
+    /// </summary>
+    Task<VendorSetupSnapshot> CheckAsync(Cytetec.Can.ICanAdapterFactory factory, CancellationToken cancellationToken);
+}
