@@ -232,10 +232,10 @@ public sealed class MonitorTrialLaunchBinding : IDisposable
             }
             var access = Read();
             if (access is null) return null;
-            var value = MonitorComputerTrialClient.ForTrialSource(
+            var client = MonitorComputerTrialClient.ForTrialSource(
                 configuration.Origin, licenses, access.ComputerHash, clock);
             var controller = new MonitorTrialEnrollmentController(
-                configuration.Origin, value, Read, references, clock, source as IMonitorTrialEnrollmentTransition);
+                configuration.Origin, client, Read, references, clock, source as IMonitorTrialEnrollmentTransition);
             // A verified context that is already stored and valid puts the new controller straight
             // into its verified state.
             if (Current() is not null) controller.InitializeVerified();
